@@ -11,8 +11,6 @@ using MsgPack.Serialization;
 using Newtonsoft.Json;
 using Obvilin.Common;
 using Obvilin.Common.BackendTypes;
-using Obvilin.Common.Exceptions;
-using Obvilin.Common.Extensions;
 
 #endregion
 

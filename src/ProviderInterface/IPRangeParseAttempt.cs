@@ -1,0 +1,10 @@
+namespace Obvilin.ProviderInterface
+{
+    public enum IPRangeParseAttempt
+    {
+        Failed,
+        IPAddress,
+        IPAddressRange,
+        IPAddressCIDR
+    }
+}
