@@ -36,9 +36,9 @@ namespace Obvilin.ProviderInterface
             }
 
             var intBaseIp = BitConverter.ToInt32(PluggableIPInterning.TryParse(arrCidr[0]).GetAddressBytes(), 0);  // our base ip
-            // A shift by 32 in C# acts as a shift by 0, so "/0" gives an all-ones mask and
-            // compares every bit instead of none.
-            var intMask = IPAddress.HostToNetworkOrder(-1 << (32 - int.Parse(arrCidr[1])));  // our netmask
+            // Shifted as a long, because a 32-bit shift by 32 acts as a shift by 0; "/0" then
+            // gives an empty mask that compares no bits.
+            var intMask = IPAddress.HostToNetworkOrder(unchecked((int)(-1L << (32 - int.Parse(arrCidr[1])))));  // our netmask
             var intIpToTest = BitConverter.ToInt32(ip.GetAddressBytes(), 0);  // our test ip
 
             // Both sides keep their network byte order, so masking compares only the network part.

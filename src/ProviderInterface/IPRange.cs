@@ -206,11 +206,11 @@ public static IEnumerable<IPRange> MergeRanges(IEnumerable<IPRange> range)
 
     for (int i = 0; i < ipRanges.Count - 1; i++)
     {
-        while (i != ipRanges.Count - 1 && ipRanges[i + 1].FirstAddress.IsSmallerThanOrEqualTo(IPMath.NextIPAddress(ipRanges[i].LastAddress)))
+        while (i != ipRanges.Count - 1 && ipRanges[i + 1].CompareFirstAddress <= ipRanges[i].CompareLastAddress + 1)
         {
-            // Takes the next range's last address even when the current range ends later, so a
-            // range lying inside another can shorten the merged result.
-            ipRanges[i] = new IPSpan(ipRanges[i].FirstAddress, ipRanges[i + 1].LastAddress);
+            // Keeps the later of the two last addresses, so a range lying inside another does not
+            // shorten the merged result.
+            ipRanges[i] = new IPSpan(ipRanges[i].FirstAddress, ipRanges[i + 1].CompareLastAddress > ipRanges[i].CompareLastAddress ? ipRanges[i + 1].LastAddress : ipRanges[i].LastAddress);
             ipRanges.RemoveAt(i + 1);
         }
     }

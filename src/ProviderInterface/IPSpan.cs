@@ -344,10 +344,11 @@ namespace Obvilin.ProviderInterface
             return result;
         }
         
+        // Declared in the order edges on the same address are walked.
         private enum EdgeInfo
         {
-            KeepStart,
             RemoveStart,
+            KeepStart,
             KeepEnd,
             RemoveEnd,
         }
@@ -399,11 +400,7 @@ namespace Obvilin.ProviderInterface
                 new {a = startAddress, inc = EdgeInfo.RemoveStart},
                 new {a = endAddress, inc = EdgeInfo.RemoveEnd},
             }.OrderBy(x => x.a, _comparer)
-                .ToArray()
-                .GroupBy(x => x.a.ToString())
-                .Where(gr => gr.Count() == 1)
-                .Select(gr => gr.First())
-                .OrderBy(x => x.a, _comparer)
+                .ThenBy(x => x.inc)
                 .ToArray();
 
             
