@@ -1,4 +1,4 @@
-namespace Obvilin.Common
+namespace Obvilin.Common.BackendTypes
 {
     public enum PlainStatus
     {
@@ -13,10 +13,7 @@ namespace Obvilin.Common
         ARM32 = 2,
         ARM64 = 3
     }
-}
 
-namespace Obvilin.Common.BackendTypes
-{
     public enum AccountCreationStatus_v1
     {
     }

@@ -458,7 +458,7 @@ namespace Obvilin.RemoteStatus.Client
                     linkedObvilinAccount = new LinkedObvilinAccount(linkedAccount);
                 }
 
-                wLog2.Log("Reloading tree view item for account " + linkedAccount.ObvilinAccount + " with certificate thumbprint " + linkedAccount.SavedCertificateThumbprint);
+                wLog2.Log("Reloading tree view item for account " + linkedAccount.ObvilinAccount + " with certificate thumbprint " + linkedAccount.SavedCertificateThumbprint, 0);
 
                 var linkedObvilinAccountViewModel = new LinkedObvilinAccountViewModel(linkedObvilinAccount, this.Dispatcher, this._viewModelToActionsContextMenuValueConverter);
                 _initializedLinkedObvilinAccounts[linkedAccount.ObvilinAccount] = linkedObvilinAccount;

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using UpdateChecker;
 
 namespace Obvilin.RemoteStatus.Client
 {

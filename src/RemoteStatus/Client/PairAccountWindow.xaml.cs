@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Obvilin.ClientCommon;
-using Obvilin.BackendTypes.Requests;
 using Obvilin.Common.BackendTypes;
 using Obvilin.RemoteStatus.Client.Common;
 

@@ -258,7 +258,7 @@ namespace Obvilin.RemoteStatus.Client
                 .Where(addr => !Equals(addr, IPAddress.IPv6Loopback))
                 .OrderBy(a => a, IPAddressComparer.Instance)
                 .ToArray();
-            labelIP.Text = string.Join(", ", ipAddressesToShow);
+            labelIP.Text = string.Join<IPAddress>(", ", ipAddressesToShow);
 
             // The text has the form "<friendly version> (<architecture>) <raw version>", so the
             // raw version string is still visible next to its friendly name.

@@ -19,7 +19,7 @@ namespace Obvilin.RemoteStatus.Client {
 		/// Maps the relay enum to the local one by member name, so only members spelled the same in
 		/// both enums convert.
 		/// </summary>
-		public static RemoteStatusMachineArchitecture? ToMachineArchitecture(RemoteStatusRelayMachineArchitecture relay) {
+		public static RemoteStatusMachineArchitecture? ToMachineArchitecture(this RemoteStatusRelayMachineArchitecture relay) {
 			RemoteStatusMachineArchitecture result;
 			if (Enum.TryParse<RemoteStatusMachineArchitecture>(relay.ToString(), out result)) {
 				return result;

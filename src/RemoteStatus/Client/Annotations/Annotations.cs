@@ -268,4 +268,21 @@ namespace Obvilin.RemoteStatus.Client.Annotations
     {
         public RazorWriteMethodParameterAttribute() {}
     }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+    {
+        public NotifyPropertyChangedInvocatorAttribute() {}
+    }
+
+    /// <summary>
+    /// Named only as the argument types of the attributes above.
+    /// </summary>
+    public enum CollectionAccessType
+    {
+    }
+
+    public enum AssertionConditionType
+    {
+    }
 }

@@ -258,7 +258,7 @@ namespace Obvilin.RemoteStatus.Client.Common
 		public void RefreshedStatusFromSectioned(RemoteStatusRelaySectionedStatusWrapper sw)
 		{
 			if (RelayLink.ProtocolTrace)
-				wLog2.Log("Received refreshed status for computer " + _nodeID + " = " + ObjectDumper.DumpObjectToString(sw));
+				wLog2.Log("Received refreshed status for computer " + _nodeID + " = " + ObjectDumper.DumpObjectToString(sw), 0);
 
 			var prevSw = _refreshedInfoSectioned.Value.LastStatus;
 			if (prevSw != null)
@@ -379,7 +379,7 @@ namespace Obvilin.RemoteStatus.Client.Common
 
 		public void RefreshedStatusSection(RemoteStatusRelaySectionUpdate su)
 		{
-			wLog2.Log("Received refreshed status section for computer " + _nodeID + " = " + ObjectDumper.DumpObjectToString(su));
+			wLog2.Log("Received refreshed status section for computer " + _nodeID + " = " + ObjectDumper.DumpObjectToString(su), 0);
 
 			// A single section can only be merged into an earlier full status. Until one full
 			// status has arrived, incoming sections are dropped.

@@ -1,6 +1,5 @@
 using Obvilin.RemoteStatus.Client.Common;
-using Obvilin.RemoteStatus.Common.Communication.RelayLink;
-using Obvilin.BackendTypes.Requests;
+using static Obvilin.RemoteStatus.Common.Communication.RelayLink;
 using Obvilin.Common.BackendTypes;
 using System;
 using System.Security.Cryptography.X509Certificates;

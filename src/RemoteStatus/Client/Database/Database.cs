@@ -1,4 +1,3 @@
-using Obvilin.RemoteStatus.Client.Utilities;
 using Obvilin.RemoteStatus.Common.Communication;
 using System;
 using System.Data.Common;
