@@ -99,9 +99,10 @@ namespace Obvilin.RemoteStatus.Client
             var preferredFromDatabase = SavedSettings.LiveSettings.PreferredTimeDisplay;
             string prefStr = LiveSettings.PreferredTimeDisplayConverter.LookupOrDefault(preferredFromDatabase);
 
-            // Assigning this dependency property runs its changed callback, which passes the value
-            // on to GlobalTime.
+            // The changed callback runs only when the value differs from the property's current
+            // one, so GlobalTime is handed the saved value directly as well.
             this.CurrentPreferredTimeDisplay = preferredFromDatabase;
+            GlobalTime.SetPreferred(preferredFromDatabase);
 
             // If no item's Tag matches the stored preference string, no item is selected.
             listBoxTimeZone.SelectedItem = listBoxTimeZone.Items

@@ -237,8 +237,7 @@ namespace Obvilin.RemoteStatus.Client.Common
 
         /// <summary>
         /// Only one refresh runs at a time; a call made while one is in flight is dropped, not
-        /// queued. The continuation accesses t.Result, so a faulted request throws there and
-        /// _isRefreshing is never reset.
+        /// queued. A faulted or cancelled request only ends the refresh, so a later one can run.
         /// </summary>
         public void StartComputerRefresh()
         {
@@ -261,6 +260,12 @@ namespace Obvilin.RemoteStatus.Client.Common
                 },
                 use).ContinueWith(t =>
                 {
+                    if (t.IsFaulted || t.IsCanceled)
+                    {
+                        wLog2.Log("Failed to refresh computers for account " + _linkedAccount.ObvilinAccount + ": " + t.Exception, 0);
+                        _isRefreshing = false;
+                        return;
+                    }
                     var computers = t.Result;
                     if (computers.ResultStatus == PlainStatus.Success)
                     {

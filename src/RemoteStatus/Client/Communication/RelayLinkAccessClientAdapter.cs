@@ -54,6 +54,16 @@ namespace Obvilin.RemoteStatus.Client.Communication
             // The continuation task is discarded on purpose; callers observe only tcs.Task.
             _ = Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientIssueRelayToken_v1Async("https://backend.example/", request, Certificate).ContinueWith((t) =>
             {
+                if (t.IsFaulted)
+                {
+                    tcs.TrySetException(t.Exception.InnerExceptions);
+                    return;
+                }
+                if (t.IsCanceled)
+                {
+                    tcs.TrySetCanceled();
+                    return;
+                }
                 var answer = t.Result;
                 tcs.TrySetResult(answer.RelayToken);
             });
