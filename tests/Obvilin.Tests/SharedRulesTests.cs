@@ -80,7 +80,7 @@ namespace Obvilin.Tests
                 cts.Cancel();
 
                 var lines = File.ReadAllLines(Path.Combine(folder, "test_log_" + DateTime.Today.ToString("yyyy-MM-dd") + ".txt"));
-                Assert.Equal(new[] { "first entry", "second entry" }, lines.Select(l => l.Split(';')[5]));
+                Assert.Equal(new[] { "first entry", "second entry" }, lines.Select(l => l.Split(';')).Where(f => f[2] == "Tests").Select(f => f[5]));
             }
             finally
             {
