@@ -1,6 +1,6 @@
 // Stand-in for the backend, the relay selector and the relay that the console and the servers talk
 // to: the api/RemoteStatus calls of Requests.cs, api/RemoteStatus/Route_v1 and the relay's
-// relay/auth, relay/poll, relay/send and relay/rtt, as RELAY.md fixes them. All state is held in
+// relay/auth, relay/poll, relay/send and relay/rtt, as RelayLink speaks them. All state is held in
 // memory, seeded from the JSON data file named by --data; it grants no licence.
 using System;
 using System.Collections.Generic;
