@@ -1,7 +1,7 @@
 // Stand-in for MsgPack.Cli's MessagePackSerializer, written from this project's calls. Only the
 // reflection layer is here; the MessagePack package writes and reads the bytes. An object packs as
 // an array in member-id order (gaps as nil); a value whose declared type is abstract or has known
-// types packs as [tag, object]; enums as integers, Guid and byte[] as bin, DateTime as timestamp.
+// types packs as [tag, object]; enums by name, Guid and byte[] as bin, DateTime as timestamp.
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -101,6 +101,11 @@ namespace MsgPack.Serialization
                         Pack(packer, tuple[i], type.GetGenericArguments()[i], null);
                     return;
             }
+            if (type.IsEnum)
+            {
+                packer.Write((ref MessagePackWriter w) => w.Write(value.ToString()));
+                return;
+            }
             switch (Type.GetTypeCode(type))
             {
                 case TypeCode.Boolean:
@@ -158,6 +163,8 @@ namespace MsgPack.Serialization
                 return unpacker.Read((ref MessagePackReader r) => r.ReadBytes()?.ToArray());
             if (type == typeof(Guid))
                 return new Guid(unpacker.Read((ref MessagePackReader r) => r.ReadBytes().Value.ToArray()));
+            if (type.IsEnum)
+                return Enum.Parse(type, unpacker.Read((ref MessagePackReader r) => r.ReadString()));
             switch (Type.GetTypeCode(type))
             {
                 case TypeCode.Boolean:
@@ -165,7 +172,7 @@ namespace MsgPack.Serialization
                 case TypeCode.SByte: case TypeCode.Byte: case TypeCode.Int16: case TypeCode.UInt16:
                 case TypeCode.Int32: case TypeCode.UInt32: case TypeCode.Int64:
                     var number = unpacker.Read((ref MessagePackReader r) => r.ReadInt64());
-                    return type.IsEnum ? Enum.ToObject(type, number) : Convert.ChangeType(number, type);
+                    return Convert.ChangeType(number, type);
                 case TypeCode.String:
                     return unpacker.Read((ref MessagePackReader r) => r.ReadString());
                 case TypeCode.DateTime:
