@@ -2,12 +2,14 @@ namespace Obvilin.RemoteStatus.Client {
 
 	using System;
 	using System.Collections.Generic;
+	using System.Configuration;
 
 
 	internal static class Constants {
 
-		public const string ServerEndpoint = "https://s.backend.example/";
-		public const string RelaySelectorServerEndpoint = "https://r.rs.backend.example/";
+		/// <summary>App.config's appSettings values, when set; these addresses otherwise.</summary>
+		public static readonly string ServerEndpoint = Setting("ServerEndpoint", "https://s.backend.example/");
+		public static readonly string RelaySelectorServerEndpoint = Setting("RelaySelectorServerEndpoint", "https://r.rs.backend.example/");
 		public const string RemoteStatusConsoleProduct = "Obvilin.RemoteStatus.Console";
 		public const string RemoteStatusConsoleVersion = "1.0.1";
 		public const string FriendlyProductName = "Obvilin Remote Status Console";
@@ -24,7 +26,7 @@ namespace Obvilin.RemoteStatus.Client {
 
 
 		/// <summary>
-		/// Evaluated once at type initialization from the fixed endpoint; a value that is not an
+		/// Evaluated once at type initialization from ServerEndpoint; a value that is not an
 		/// absolute URL leaves url null, and the exception on reading Authority surfaces as a type
 		/// initialization failure of Constants.
 		/// </summary>
@@ -33,6 +35,11 @@ namespace Obvilin.RemoteStatus.Client {
 			Uri url;
 			var wasAbsoluteUrl = Uri.TryCreate(urlString, UriKind.Absolute, out url);
 			return url.Authority;
+		}
+
+		private static string Setting(string key, string defaultValue) {
+			var value = ConfigurationManager.AppSettings[key];
+			return string.IsNullOrEmpty(value) ? defaultValue : value;
 		}
 	}
 }

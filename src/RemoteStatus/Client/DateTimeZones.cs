@@ -13,11 +13,13 @@ namespace Obvilin.RemoteStatus.Client
 
         private readonly int _utcOffsetInMinutes;
         private readonly string _tzTimeZoneID;
+        private readonly NodaTime.DateTimeZone _tzTimeZone;
 
         public DateTimeZones(int utcOffsetInMinutes, string tzTimeZoneID)
         {
             _utcOffsetInMinutes = utcOffsetInMinutes;
             _tzTimeZoneID = tzTimeZoneID;
+            _tzTimeZone = tzTimeZoneID == null ? null : NodaTime.DateTimeZoneProviders.Tzdb.GetZoneOrNull(tzTimeZoneID);
         }
 
         public static readonly DateTimeZones UTC = new DateTimeZones(0, null);
@@ -53,7 +55,11 @@ namespace Obvilin.RemoteStatus.Client
                 case PreferredTimeDisplay.ConsoleLocal:
                     return utc.ToLocalTime().ToString(_format, CultureInfo.InvariantCulture);
                 case PreferredTimeDisplay.Server:
-                    return (utc + ServerUTCOffset).ToString(_format, CultureInfo.InvariantCulture);
+                    // The server's time zone, where NodaTime knows its ID; else its current offset.
+                    var server = _tzTimeZone == null
+                        ? utc + ServerUTCOffset
+                        : NodaTime.Instant.FromDateTimeUtc(utc).InZone(_tzTimeZone).ToDateTimeUnspecified();
+                    return server.ToString(_format, CultureInfo.InvariantCulture);
                 default:
                     return utc.ToString(_format, CultureInfo.InvariantCulture);
             }

@@ -102,6 +102,9 @@ namespace Obvilin.RemoteStatus.Client
                 var lastStored = server.CurrentRefreshedInfoSectioned.Value;
                 LatestResultWrapperSectioned.Update(server, lastStored.IsEmpty ? null : lastStored.LastStatus, server.LicenseInfo.Value);
                 LicenseInfo = li;
+                // The same text as ToPlainText, kept time-based so that it follows the time display.
+                var formatted = li.Format();
+                LicenseSummary = (formatted.ShowTextStatus ? formatted.TextStatusTimeBasedString : formatted.CountdownProgressString) ?? new TimeBasedString(formatted.ToPlainText());
             });
             server.CurrentRefreshedInfoSectioned.ObserveOnUIDispatcher().Subscribe(r =>
             {

@@ -33,7 +33,7 @@ namespace Obvilin.RemoteStatus.Client
 
             var acctName = this.textObvilinAccount.Text;
             var reg = Obvilin.BackendTypes.Requests.RemoteStatus.RegisterAccessClient_v1Async(
-                "https://backend.example/",
+                Constants.ServerEndpoint,
                 new RemoteStatusAccessClientRegisterJson_v1()
                 {
                     ClientProduct = "Obvilin.RemoteStatus.Console",

@@ -105,7 +105,7 @@ namespace Obvilin.RemoteStatus.Client {
 			bool win_is_server = Obvilin.Common.WindowsVersion.IsServer;
 			var observable = GlobalUI.ObserveOnUIDispatcher(
 				TaskObservableExtensions.ToObservable(Obvilin.BackendTypes.Requests.RemoteStatus.GetCurrentVersions_v1Async(
-					"https://s.obvilin.example/",
+					Constants.ServerEndpoint,
 					new RemoteStatusGetCurrentVersionsJson_v1 {
 						ClientProduct = "Obvilin.RemoteStatus.Console",
 						ClientVersion = "1.0.1",

@@ -252,7 +252,7 @@ namespace Obvilin.RemoteStatus.Client.Common
 
             var use = Certificate;
 
-            Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientGetClients_v1Async("https://status-backend.example/",
+            Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientGetClients_v1Async(Constants.ServerEndpoint,
                 new RemoteStatusAccessClientGetClientsJson_v1
                 {
                     ClientProduct = "Obvilin.RemoteStatus.Console",
@@ -420,7 +420,7 @@ namespace Obvilin.RemoteStatus.Client.Common
         {
             // disable on backend
 
-            Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientDisable_v1Async("https://status-backend.example/",
+            Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientDisable_v1Async(Constants.ServerEndpoint,
                 new RemoteStatusAccessClientDisableJson_v1
                 {
                     ClientProduct = "Obvilin.RemoteStatus.Console",
@@ -587,7 +587,7 @@ namespace Obvilin.RemoteStatus.Client.Common
 
             var use = Certificate;
 
-            var request = Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientGetClients_v1Async("https://status-backend.example/",
+            var request = Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientGetClients_v1Async(Constants.ServerEndpoint,
                 new RemoteStatusAccessClientGetClientsJson_v1
                 {
                     ClientProduct = "Obvilin.RemoteStatus.Console",
@@ -876,7 +876,7 @@ namespace Obvilin.RemoteStatus.Client.Common
             {
                 var remoteStatusComputerID = v.ServerComputer.RemoteStatusComputerID;
                 wLog2.Log("Remove server " + remoteStatusComputerID, 0);
-                Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientDisableClient_v1Async("https://status-backend.example/",
+                Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientDisableClient_v1Async(Constants.ServerEndpoint,
                         new RemoteStatusAccessClientDisableClientJson_v1
                         {
                             ClientProduct = "Obvilin.RemoteStatus.Console",

@@ -36,7 +36,7 @@ namespace Obvilin.RemoteStatus.Client.Communication
 
         public X509Certificate2 Certificate { get; }
 
-        public string RelaySelectorServerEndpoint => "https://relay-selector.example/";
+        public string RelaySelectorServerEndpoint => Constants.RelaySelectorServerEndpoint;
 
         /// <summary>
         /// The returned task completes with the relay token from the backend's reply. The request
@@ -52,7 +52,7 @@ namespace Obvilin.RemoteStatus.Client.Communication
                 ClientVersion = "1.0.1",
             };
             // The continuation task is discarded on purpose; callers observe only tcs.Task.
-            _ = Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientIssueRelayToken_v1Async("https://backend.example/", request, Certificate).ContinueWith((t) =>
+            _ = Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientIssueRelayToken_v1Async(Constants.ServerEndpoint, request, Certificate).ContinueWith((t) =>
             {
                 if (t.IsFaulted)
                 {
