@@ -35,14 +35,19 @@ namespace Obvilin.BackendTypes
 
         public static void SetLogger(Action<string, LogType> logger)
         {
-            _logger = logger;
-            if (_backLoggedLogs.Any())
+            // The backlog is written from request continuations on several threads, so it is
+            // only touched under its lock.
+            lock (_backLoggedLogs)
             {
-                foreach (var backLoggedPair in _backLoggedLogs)
+                _logger = logger;
+                if (_backLoggedLogs.Any())
                 {
-                    _logger("backlogged (recorded at local time " + backLoggedPair.Item3 + "): " + backLoggedPair.Item1, backLoggedPair.Item2);
+                    foreach (var backLoggedPair in _backLoggedLogs)
+                    {
+                        _logger("backlogged (recorded at local time " + backLoggedPair.Item3 + "): " + backLoggedPair.Item1, backLoggedPair.Item2);
+                    }
+                    _backLoggedLogs.Clear();
                 }
-                _backLoggedLogs.Clear();
             }
         }
         static Action<string, LogType> _logger = null;
@@ -63,16 +68,19 @@ namespace Obvilin.BackendTypes
 
         static void LogOrBackLog(string str, LogType logType)
         {
-            if (_logger != null)
+            lock (_backLoggedLogs)
             {
-                _logger(str, logType);
-            }
-            else
-            {
-                _backLoggedLogs.Add(new Tuple<string, LogType, DateTime>(str, logType, DateTime.Now));
-                if (_backLoggedLogs.Count > backLoggedCapacity)
+                if (_logger != null)
                 {
-                    _backLoggedLogs.RemoveAt(0);
+                    _logger(str, logType);
+                }
+                else
+                {
+                    _backLoggedLogs.Add(new Tuple<string, LogType, DateTime>(str, logType, DateTime.Now));
+                    if (_backLoggedLogs.Count > backLoggedCapacity)
+                    {
+                        _backLoggedLogs.RemoveAt(0);
+                    }
                 }
             }
         }
@@ -289,7 +297,17 @@ namespace Obvilin.BackendTypes
                     return;
                 }
 
-                var returnValue = JsonConvert.DeserializeObject<TResponse>(response.Content.ReadAsStringAsync().Result);
+                TResponse returnValue;
+                try
+                {
+                    returnValue = JsonConvert.DeserializeObject<TResponse>(response.Content.ReadAsStringAsync().Result);
+                }
+                catch (Exception exc)
+                {
+                    // An answer that cannot be read fails the request instead of leaving it pending.
+                    taskSource.TrySetException(exc);
+                    return;
+                }
 
                 taskSource.TrySetResult(returnValue);
 
@@ -369,7 +387,17 @@ namespace Obvilin.BackendTypes
                     return;
                 }
 
-                var returnValue = JsonConvert.DeserializeObject<TResponse>(response.Content.ReadAsStringAsync().Result);
+                TResponse returnValue;
+                try
+                {
+                    returnValue = JsonConvert.DeserializeObject<TResponse>(response.Content.ReadAsStringAsync().Result);
+                }
+                catch (Exception exc)
+                {
+                    // An answer that cannot be read fails the request instead of leaving it pending.
+                    taskSource.TrySetException(exc);
+                    return;
+                }
 
                 taskSource.TrySetResult(returnValue);
 

@@ -34,8 +34,9 @@ namespace Obvilin.ClientCommon
         {
             _logSubject = new Subject<wLogQueueItem>();
 
-            // Buffer also emits empty lists on each quiet interval; LogInBatch skips those.
-            _logSubject.Buffer(_logInterval, logLinesMaxInBatch).Subscribe(LogInBatch, _cancellationToken);
+            // Buffer also emits empty lists on each quiet interval; LogInBatch skips those. The
+            // subject is completed on cancellation, which writes the last batch.
+            _logSubject.Buffer(_logInterval, logLinesMaxInBatch).Subscribe(LogInBatch);
         }
 
         private static void LogInBatch(IList<wLogQueueItem> entries)
@@ -141,7 +142,7 @@ namespace Obvilin.ClientCommon
         /// </summary>
         static readonly TimeSpan _noRepeat = TimeSpan.FromMilliseconds(-1);
 
-        static readonly HashSet<string> _specialLogSections = new HashSet<string>();
+        static HashSet<string> _specialLogSections = new HashSet<string>();
 
         #endregion
 
@@ -278,9 +279,14 @@ namespace Obvilin.ClientCommon
             _logFolderPath = workingLogFolderPath;
             _filenamePrefix = filenamePrefix ?? "";
 
-            // On cancellation the writer is closed and logging stops; Log calls then return early.
+            // On cancellation logging stops, the entries still buffered are written (Buffer does
+            // it under the lock its timed batches take), then the writer is closed; Log calls then
+            // return early.
             cancellationToken.Register(() =>
             {
+                _started = false;
+                _logSubject?.OnCompleted();
+
                 if (_currentWriterInfo != null)
                 {
                     _currentWriterInfo.Dispose();
@@ -288,8 +294,6 @@ namespace Obvilin.ClientCommon
                 }
 
                 _logFolderPath = null;
-
-                _started = false;
             });
 
             // The subject must exist before _started is set, because Log reads _started and then
@@ -445,12 +449,14 @@ namespace Obvilin.ClientCommon
         /// <param name="sections"></param>
         public static void SetSpecialLogSections(IEnumerable<string> sections)
         {
-            _specialLogSections.Clear();
+            // A new set replaces the old one, so threads reading it meanwhile never see it change.
+            var newSections = new HashSet<string>();
 
             foreach (var s in sections)
             {
-                _specialLogSections.Add(s);
+                newSections.Add(s);
             }
+            _specialLogSections = newSections;
         }
 
         public const string ExtremelyVerboseDebugSection = "xverbose";
@@ -530,13 +536,12 @@ namespace Obvilin.ClientCommon
                 return;
 
             // This is more slow than most approaches but works in all runtimes such as .NET 4.0 where the Framework is confused by async/await path and can miss out on CallerMemberNameAttribute
-            var st = new StackFrame(2);
+            var st = new StackFrame(1, true);
             var lineNumber = st.GetFileLineNumber();
             
             var method = st.GetMethod();
-            var methodName = method.Name;
-            // DeclaringType is null for dynamic methods, which would throw here.
-            var className = method.DeclaringType.ToString();
+            var methodName = method?.Name;
+            var className = method?.DeclaringType?.ToString();
 
             var logEntry = new wLogEntry()
             {
@@ -633,12 +638,12 @@ namespace Obvilin.ClientCommon
             }
 
             // This is more slow than most approaches but works in all runtimes such as .NET 4.0 where the Framework is confused by async/await path and can miss out on CallerMemberNameAttribute
-            var st = new StackFrame(2);
+            var st = new StackFrame(1, true);
             var lineNumber = st.GetFileLineNumber();
             
             var method = st.GetMethod();
-            var methodName = method.Name;
-            var className = method.DeclaringType.ToString();
+            var methodName = method?.Name;
+            var className = method?.DeclaringType?.ToString();
 
             var logEntry = new wLogEntry()
             {

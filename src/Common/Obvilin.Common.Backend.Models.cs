@@ -179,9 +179,9 @@ namespace Obvilin.Common
 		};
 
 		/// <summary>
-		/// On the server table, 6.2.9200 and anything later within 6.2 maps to Windows Server 2012
-		/// R2, while plain "6.2" or a lower 6.2 build maps to Windows Server 2012. Likewise
-		/// 10.0.14393 gives Server 2016 and 10.0.17763 gives Server 2019.
+		/// On the server table, any 6.2 build, such as 6.2.9200, maps to Windows Server 2012 and 6.3
+		/// to Windows Server 2012 R2. Likewise 10.0.14393 gives Server 2016 and 10.0.17763 gives
+		/// Server 2019.
 		/// </summary>
 		private static readonly Tuple<Version, string, WindowsVersionGeneration>[] _serverVersions = new Tuple<Version, string, WindowsVersionGeneration>[9]
 		{
@@ -190,7 +190,7 @@ namespace Obvilin.Common
 			new Tuple<Version, string, WindowsVersionGeneration>(new Version(6, 0), "Windows Server 2008", WindowsVersionGeneration.WinVista),
 			new Tuple<Version, string, WindowsVersionGeneration>(new Version(6, 1), "Windows Server 2008 R2", WindowsVersionGeneration.Win7),
 			new Tuple<Version, string, WindowsVersionGeneration>(new Version(6, 2), "Windows Server 2012", WindowsVersionGeneration.Win8),
-			new Tuple<Version, string, WindowsVersionGeneration>(new Version(6, 2, 9200), "Windows Server 2012 R2", WindowsVersionGeneration.Win81),
+			new Tuple<Version, string, WindowsVersionGeneration>(new Version(6, 2, 9200), "Windows Server 2012", WindowsVersionGeneration.Win8),
 			new Tuple<Version, string, WindowsVersionGeneration>(new Version(6, 3), "Windows Server 2012 R2", WindowsVersionGeneration.Win81),
 			new Tuple<Version, string, WindowsVersionGeneration>(new Version(10, 0), "Windows Server 2016", WindowsVersionGeneration.Win10),
 			new Tuple<Version, string, WindowsVersionGeneration>(new Version(10, 0, 17760), "Windows Server 2019", WindowsVersionGeneration.Win10)

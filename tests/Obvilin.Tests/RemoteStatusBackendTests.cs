@@ -8,6 +8,8 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Newtonsoft.Json;
 using Obvilin.BackendTypes;
 using Obvilin.Common;
 using Obvilin.Common.BackendTypes;
@@ -87,6 +89,21 @@ namespace Obvilin.Tests
                     var refused = await Assert.ThrowsAnyAsync<Exception>(() => Requests.RemoteStatus.AccessClientGetClients_v1Async(url, new RemoteStatusAccessClientGetClientsJson_v1(), unknown));
                     Assert.Contains("401", refused.Message);
                 }
+            }
+        }
+
+        [Fact]
+        public async Task BackendCalls_Fail_WhenASuccessfulAnswerIsNotJson()
+        {
+            var builder = WebApplication.CreateBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            await using (var app = builder.Build())
+            {
+                app.MapPost("/{**path}", () => "not json");
+                await app.StartAsync();
+                var url = app.Urls.First() + "/";
+                await Assert.ThrowsAnyAsync<JsonException>(() => Requests.RemoteStatus.GetCurrentVersions_v1Async(url, new RemoteStatusGetCurrentVersionsJson_v1()).WaitAsync(Wait));
+                await Assert.ThrowsAnyAsync<JsonException>(() => Requests.Account.GetSuspectedCountry_v1Async(url).WaitAsync(Wait));
             }
         }
 

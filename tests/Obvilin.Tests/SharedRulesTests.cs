@@ -67,7 +67,7 @@ namespace Obvilin.Tests
         }
 
         [Fact]
-        public async Task wLog2_WritesAStartedLogsEntriesToItsDatedFile_OnceFlushed()
+        public async Task wLog2_WritesAStartedLogsEntriesToItsDatedFile_OnceFlushed_AndWhatIsBufferedWhenCancelled()
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             var cts = new CancellationTokenSource();
@@ -77,10 +77,19 @@ namespace Obvilin.Tests
                 wLog2.Log("first entry", 10, "Tests");
                 wLog2.Log("second entry", 20, "Tests");
                 await wLog2.FlushAsync();
-                cts.Cancel();
 
-                var lines = File.ReadAllLines(Path.Combine(folder, "test_log_" + DateTime.Today.ToString("yyyy-MM-dd") + ".txt"));
-                Assert.Equal(new[] { "first entry", "second entry" }, lines.Select(l => l.Split(';')).Where(f => f[2] == "Tests").Select(f => f[5]));
+                // The overloads without a class name record their caller; cancelling writes them.
+                wLog2.SetSpecialLogSections(new[] { "tests" });
+                wLog2.Log("own entry", 20);
+                wLog2.LogIfSection("tests", "own section entry", 20);
+                wLog2.SetSpecialLogSections(new string[0]);
+                var pendingFlush = wLog2.FlushAsync();
+                cts.Cancel();
+                await pendingFlush.WaitAsync(TimeSpan.FromSeconds(10));
+
+                var fields = File.ReadAllLines(Path.Combine(folder, "test_log_" + DateTime.Today.ToString("yyyy-MM-dd") + ".txt")).Select(l => l.Split(';')).ToArray();
+                Assert.Equal(new[] { "first entry", "second entry" }, fields.Where(f => f[2] == "Tests").Select(f => f[5]));
+                Assert.Equal(new[] { "own entry", "own section entry" }, fields.Where(f => f[2].StartsWith(typeof(SharedRulesTests).FullName)).Select(f => f[5]));
             }
             finally
             {
@@ -92,6 +101,7 @@ namespace Obvilin.Tests
         [Theory]
         [InlineData("6.1.7601", false, "Windows 7")]
         [InlineData("10.0.17763", true, "Windows Server 2019")]
+        [InlineData("6.2.9200", true, "Windows Server 2012")]
         [InlineData("not a version", false, "Unknown version (invalid)")]
         public void GetWindowsVersion_NamesClientAndServerVersions(string version, bool isServer, string name)
         {
