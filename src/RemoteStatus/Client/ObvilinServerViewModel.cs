@@ -128,10 +128,10 @@ namespace Obvilin.RemoteStatus.Client
                     _canExport = r.LastStatus.BasicSection != null && r.LastStatus.BasicSection.ExportableSettings != null;
                     LatestResultWrapperSectioned.Update(server, r.LastStatus, server.LicenseInfo.Value);
 
-                    ObvilinVersion = r.LastStatus.BasicSection.ClientVersion;
+                    ObvilinVersion = r.LastStatus.BasicSection?.ClientVersion;
                     // A null feature list maps to the shared empty set. CanForgiveBlocks is
                     // computed, so it must be notified here.
-                    _supportedFeatures = r.LastStatus.BasicSection.AdditionalSupportedFeatures == null ? _noFeatures : new HashSet<string>(r.LastStatus.BasicSection.AdditionalSupportedFeatures);
+                    _supportedFeatures = r.LastStatus.BasicSection?.AdditionalSupportedFeatures == null ? _noFeatures : new HashSet<string>(r.LastStatus.BasicSection.AdditionalSupportedFeatures);
                     OnPropertyChanged(nameof(CanForgiveBlocks));
 
                     // Times are formatted in the server's local zones, not the viewer's.
@@ -141,6 +141,7 @@ namespace Obvilin.RemoteStatus.Client
                     var banCount = r.LastStatus.BanSection.Count;
                     BlocksSummary = new TimeBasedString(r.LastStatus.BanSection.LastUpdatedUtc, server.LocalZones.Value, ts => banCount == 1 ? "1 block" : (banCount == 0 ? "No blocks" : $"{banCount} blocks"));
                 }
+                OnPropertyChanged(nameof(CanExport));
             });
 
             server.CurrentCommunicationStatus.ObserveOnUIDispatcher().Subscribe(s =>
@@ -183,7 +184,7 @@ namespace Obvilin.RemoteStatus.Client
         {
             get
             {
-                if (FakeTest.IsManualCaptureMode)
+                if (FakeTest.IsManualCaptureMode && _name != null)
                 {
                     // In manual capture mode the real name is replaced by its hash in lowercase
                     // hex padded to eight digits. Example: a hash of 0x1A2B gives

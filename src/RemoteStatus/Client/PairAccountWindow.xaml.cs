@@ -54,6 +54,17 @@ namespace Obvilin.RemoteStatus.Client
                 new Action<Task<RemoteStatusAccessClientRegisterResult_v1>>(
                     t =>
                         {
+                            if (t.IsFaulted || t.IsCanceled)
+                            {
+                                this.Dispatcher.BeginInvoke(new Action(
+                                    () =>
+                                        {
+                                            wLog2.Log("Failed to reach the server to pair account " + acctName + ": " + t.Exception, 0);
+                                            MessageBox.Show("The Obvilin server could not be reached. Please try again.");
+                                            buttonAdd.IsEnabled = true;
+                                        }));
+                                return;
+                            }
                             var result = t.Result;
 
                             if (result.ResultStatus == PlainStatus.Success)
@@ -97,7 +108,8 @@ namespace Obvilin.RemoteStatus.Client
         private void PairAccountWindow_OnLoaded(object sender, RoutedEventArgs e)
         {
             // Certificate generation runs on a worker thread so the window can appear and respond
-            // meanwhile. _generatedCert stays null until this task has finished.
+            // meanwhile. _generatedCert stays null until this task has finished, so Add is enabled
+            // only then.
             Task.Factory.StartNew(
                 new Action(
                     () =>
@@ -107,6 +119,7 @@ namespace Obvilin.RemoteStatus.Client
                             this._generatedCert = cert;
                             wLog2.Log("Generated self signed certificate for hostname " + hostname
                                 + " with certificate public key " + this._generatedCert.PublicKey + " and thumbprint " + this._generatedCert.Thumbprint, 0);
+                            this.Dispatcher.BeginInvoke(new Action(() => buttonAdd.IsEnabled = true));
                         }));
         }
 

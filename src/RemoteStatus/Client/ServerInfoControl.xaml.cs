@@ -199,8 +199,7 @@ namespace Obvilin.RemoteStatus.Client
             labelNoServerSelected.Visibility = Visibility.Collapsed;
             dockPanelServerDetail.Visibility = Visibility.Visible;
 
-            // Without a locale section the ban list is given UTC and the time zone label keeps its
-            // previous text.
+            // Without a locale section the ban list is given UTC and the time zone label says so.
             var time = DateTimeZones.UTC;
             if (status.LocaleSection != null)
             {
@@ -242,6 +241,10 @@ namespace Obvilin.RemoteStatus.Client
                 }
 
                 labelTimeZone.Text = fullString;
+            }
+            else
+            {
+                labelTimeZone.Text = "Unknown; server times are shown in UTC";
             }
 
             licenseInfoControl.CurrentLicenseInfo = license;

@@ -74,11 +74,12 @@ namespace Obvilin.RemoteStatus.Client {
 			public string GetNewerVersion(string productName, string currentVersion, string currentWindowsVersion, RemoteStatusMachineArchitecture architecture) {
 				Version currVer = TryParseVersion(currentVersion);
 				Version currWinVer = TryParseVersion(currentWindowsVersion);
-				// With lifted Version comparisons, a null on either side makes <, <= and > false.
-				// An entry without a minimum Windows version is skipped, as is any entry when a
-				// version fails to parse. A null maximum alone means no upper limit.
+				// Version comparisons do not skip a null side, so nulls are ruled out first: an entry
+				// without a minimum Windows version is skipped, as is any entry when a version fails
+				// to parse. A null maximum alone means no upper limit.
 				return _versions.FirstOrDefault<AvailableVersion>(av =>
 					av.ProductName == productName &&
+					av.MinWindowsVersion != null && currWinVer != null && av.ProductVersion != null && currVer != null &&
 					av.MinWindowsVersion <= currWinVer &&
 					(av.MaxWindowsVersionExclusive == null || av.MaxWindowsVersionExclusive > currWinVer) &&
 					av.SupportedMachineArchitectures.Contains(architecture) &&
@@ -98,7 +99,7 @@ namespace Obvilin.RemoteStatus.Client {
 
 		/// <summary>
 		/// Sends one request and replaces CurrentVersionInformation when the result is delivered on
-		/// the UI dispatcher. The subscription has no error handler.
+		/// the UI dispatcher. A failed request is logged and leaves CurrentVersionInformation as it was.
 		/// </summary>
 		internal static void CheckOnce() {
 			Version WinVer = Environment.OSVersion.Version;
@@ -117,7 +118,7 @@ namespace Obvilin.RemoteStatus.Client {
 			
 			observable.Subscribe(v => {
 				_currentVersionInformation.Value = new VersionInformation(v);
-			});
+			}, e => wLog2.Log("Failed to check for new versions: " + e, 0));
 		}
 
 

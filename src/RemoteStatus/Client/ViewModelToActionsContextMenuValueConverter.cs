@@ -64,8 +64,8 @@ namespace Obvilin.RemoteStatus.Client
 		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
 			// Lookup is by exact type, so a subclass of a registered type does not match; a null
-			// value throws here.
-			var type = value.GetType();
+			// value matches nothing.
+			var type = value?.GetType();
 			var lookup = _contextMenuConstructors.GetOrDefault(type);
 
 			return lookup != null ? lookup.ConstructContextMenu(value) : null;

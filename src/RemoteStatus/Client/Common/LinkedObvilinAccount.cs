@@ -385,12 +385,13 @@ namespace Obvilin.RemoteStatus.Client.Common
                 linkedObvilinComputer.UpdateComputer(computer);
                 updatedComputers.Add(linkedObvilinComputer);
             }
-            _computerListVersionSubject.OnNext(_computerListVersionSubject.Value + 1);
 
             // Assumes every computer's CurrentValues already holds a ServerComputer after
             // UpdateComputer.
             _computers = updatedComputers.OrderBy(c => c.CurrentValues.Value.ServerComputer.ComputerName).ToArray();
             _nodes = _computers.ToDictionary(d => d.NodeID);
+            // Bumped only now, so the connected-ID handler it re-fires sees the new node map.
+            _computerListVersionSubject.OnNext(_computerListVersionSubject.Value + 1);
 
             var handler = ComputersUpdated;
             if (handler != null) handler();

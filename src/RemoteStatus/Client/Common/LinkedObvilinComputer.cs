@@ -165,7 +165,7 @@ namespace Obvilin.RemoteStatus.Client.Common
 		public void UpdateComputer(RemoteStatusAvailableComputer_v1 c)
 		{
 			// you can't update the computer to be another computer
-			if (c.RemoteStatusComputerID != _nodeID)
+			if (c != null && c.RemoteStatusComputerID != _nodeID)
 				throw new ArgumentException("Unique Computer ID is not a match", "c");
             
 			_c = c;

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -44,7 +46,7 @@ namespace Obvilin.RemoteStatus.Client.Common
             {
                 // Seconds precision with a fixed format, so output does not depend on the current
                 // culture.
-                sb.Append(((DateTime)obj).ToString("yyyy-MM-dd HH:mm:ss"));
+                sb.Append(((DateTime)obj).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
                 return;
             }
             var str = obj as string;
@@ -131,15 +133,31 @@ namespace Obvilin.RemoteStatus.Client.Common
         private static PropertyInfo[] PropertiesOfType(Type type)
         {
             // Sorted by name so the output order is stable, since GetProperties does not promise
-            // any order.
+            // any order. Indexers are left out, as they cannot be read without an index.
             return type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                       .Where(p => p.CanRead)
+                       .Where(p => p.CanRead && p.GetIndexParameters().Length == 0)
                        .OrderBy(p => p.Name)
                        .ToArray();
         }
 
+        /// <summary>
+        /// The objects being dumped structurally on this thread, outermost first.
+        /// </summary>
+        [ThreadStatic]
+        private static List<object> _objectsBeingDumped;
+
         private static void DumpObjectStructurally(object o, StringBuilder sb)
         {
+            // An object met again inside its own properties is a back-reference, shown as such
+            // instead of being dumped again without end.
+            var objectsBeingDumped = _objectsBeingDumped ?? (_objectsBeingDumped = new List<object>());
+            if (objectsBeingDumped.Any(d => ReferenceEquals(d, o)))
+            {
+                sb.Append("<cycle>");
+                return;
+            }
+            objectsBeingDumped.Add(o);
+
             // Property lists are cached per type, and a getter that throws will abort the whole
             // dump.
             var properties = _publicProperties.GetOrAdd(o.GetType(), PropertiesOfType);
@@ -147,16 +165,21 @@ namespace Obvilin.RemoteStatus.Client.Common
             sb.Append(o.GetType().Name);
             sb.Append(' ');
             bool first = true;
-            foreach (var prop in properties)
+            try
             {
-                if (first)
-                    first = false;
-                else sb.Append(", ");
-                sb.Append(prop.Name);
-                sb.Append('=');
-                // Recursion has no depth limit or cycle check, so an object graph that refers back
-                // to itself never ends and overflows the stack.
-                DumpObject(prop.GetValue(o, null), sb);
+                foreach (var prop in properties)
+                {
+                    if (first)
+                        first = false;
+                    else sb.Append(", ");
+                    sb.Append(prop.Name);
+                    sb.Append('=');
+                    DumpObject(prop.GetValue(o, null), sb);
+                }
+            }
+            finally
+            {
+                objectsBeingDumped.RemoveAt(objectsBeingDumped.Count - 1);
             }
             sb.Append('>');
         }

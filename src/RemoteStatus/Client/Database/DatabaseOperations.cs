@@ -20,7 +20,7 @@ namespace Obvilin.RemoteStatus.Client.Database
 
         public static void CreateAndMigrateDatabaseIfNotExists(DatabaseContext ctx)
         {
-            var connection = DatabaseContext.CreateConnection();
+            using var connection = DatabaseContext.CreateConnection();
             connection.Open();
 
             var command = connection.CreateCommand();
@@ -112,7 +112,7 @@ namespace Obvilin.RemoteStatus.Client.Database
         private static OperationOutcome OpMigrateJsonLinkedAccounts(DbConnection arg)
         {
             // Passing false leaves the shared connection owned by the caller.
-            var ctx = new DatabaseContext(arg, false);
+            using var ctx = new DatabaseContext(arg, false);
 
             var jsonSettings = SavedSettings.GetOldSettingsForMigration();
 

@@ -50,7 +50,7 @@ namespace Obvilin.RemoteStatus.Client.UI
         /// <param name="copyrightStartYear">Start year for the copyright, if different from the release year.</param>
         public void SetInfo(List<string> contributors, int copyrightStartYear)
         {
-            // Copied so that the Sort, Add and Insert below leave the caller's list untouched.
+            // Copied so that the shuffle, Add and Insert below leave the caller's list untouched.
             this._contributors = contributors.ToList();
             this._copyrightStartYear = copyrightStartYear;
 
@@ -63,9 +63,8 @@ namespace Obvilin.RemoteStatus.Client.UI
             this.labelVersion.Content = "v" + assemblyName.Version;
 
             var rand = new Random();
-            // For distinct entries the comparer returns a random -1, 0 or 1, so contributor order
-            // differs between calls.
-            this._contributors.Sort((x, y) => x == y ? 0 : rand.Next(-1, 2));
+            // Each contributor gets a random sort key, so contributor order differs between calls.
+            this._contributors = this._contributors.OrderBy(x => rand.Next()).ToList();
             // The footer and header are added after the shuffle so they stay last and first.
             this._contributors.Add("and Remote Status beta testers and users.");
             this._contributors.Insert(0, "Thanks to:");

@@ -69,8 +69,7 @@ namespace Obvilin.RemoteStatus.Client.UI
 
             _hasInited = true;
 
-            // LiveSettings may be null here, but the expander handlers below dereference it
-            // without a check.
+            // LiveSettings may be null here, as in the expander handlers below.
             if (SavedSettings.LiveSettings != null)
                 this.expanderBlockInfo.IsExpanded = SavedSettings.LiveSettings.ShowBlockDetail;
 
@@ -195,12 +194,14 @@ namespace Obvilin.RemoteStatus.Client.UI
 
         private void Expander_OnExpanded(object sender, RoutedEventArgs e)
         {
-            SavedSettings.LiveSettings.ShowBlockDetail = true;
+            if (SavedSettings.LiveSettings != null)
+                SavedSettings.LiveSettings.ShowBlockDetail = true;
         }
 
         private void Expander_OnCollapsed(object sender, RoutedEventArgs e)
         {
-            SavedSettings.LiveSettings.ShowBlockDetail = false;
+            if (SavedSettings.LiveSettings != null)
+                SavedSettings.LiveSettings.ShowBlockDetail = false;
         }
     }
 

@@ -33,16 +33,18 @@ namespace Obvilin.RemoteStatus.Client.UI
             labelDescr.Content = "Export settings from " + computerName + " to an XML file for use bringing up other Obvilin clients.";
             Title = "Export settings from " + computerName;
 
-            linkedObvilinComputer.CurrentRefreshedInfoSectioned.ObserveOnUIDispatcher().Subscribe(info =>
+            var subscription = linkedObvilinComputer.CurrentRefreshedInfoSectioned.ObserveOnUIDispatcher().Subscribe(info =>
             {
                 InitializeFromExportSettings(info.LastStatus.BasicSection.ExportableSettings);
             });
+            Closed += (sender, e) => subscription.Dispose();
         }
 
         void InitializeFromExportSettings(RemoteStatusRelayExportableSettings exportableSettings)
         {
             // Build the new tree of checkboxes
             inclusionPanel.Children.Clear();
+            _handlerKeys.Clear();
             StackPanel currPanel = null;
 
             // Starts a new group: a bold header plus a fresh panel that later checkboxes go into
@@ -171,7 +173,7 @@ namespace Obvilin.RemoteStatus.Client.UI
                     // so the write step skips the file.
                     if (t.IsCanceled || t.IsFaulted)
                     {
-                        t.Exception.Handle(x => { return true; });
+                        t.Exception?.Handle(x => { return true; });
                         if (!t.IsCanceled)
                         {
                             MessageBox.Show("There was an error assembling the settings. " + Environment.NewLine + Environment.NewLine + t.Exception);
