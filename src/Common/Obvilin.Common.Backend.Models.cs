@@ -38,8 +38,7 @@ namespace Obvilin.Common
 				public short wSuiteMask;
 
 				/// <summary>
-				/// This is compared against the raw value 1, which is VER_NT_WORKSTATION in
-				/// ProductType below.
+				/// This is compared against VER_NT_WORKSTATION in ProductType below.
 				/// </summary>
 				public byte wProductType;
 
@@ -95,12 +94,12 @@ namespace Obvilin.Common
 		/// </summary>
 		private static Lazy<bool> _isServer = new Lazy<bool>(delegate
 		{
-			Interop.OSVERSIONINFOEX oSVERSIONINFOEX = default(Interop.OSVERSIONINFOEX);
+			Interop.OSVERSIONINFOEX versionInfo = default(Interop.OSVERSIONINFOEX);
 			// GetVersionEx reads this size to decide which structure layout it was given, so it
 			// must be set before the call.
-			oSVERSIONINFOEX.dwOSVersionInfoSize = Marshal.SizeOf(typeof(Interop.OSVERSIONINFOEX));
-			Interop.GetVersionEx(ref oSVERSIONINFOEX);
-			return oSVERSIONINFOEX.wProductType != 1;
+			versionInfo.dwOSVersionInfoSize = Marshal.SizeOf(typeof(Interop.OSVERSIONINFOEX));
+			Interop.GetVersionEx(ref versionInfo);
+			return versionInfo.wProductType != (byte)Interop.ProductType.VER_NT_WORKSTATION;
 		});
 
 		/// <summary>
@@ -167,7 +166,7 @@ namespace Obvilin.Common
 		/// result is ("Windows 7", Win7). Entries share generations with the server table so that
 		/// both report the same generation for the same kernel.
 		/// </summary>
-		private static readonly Tuple<Version, string, WindowsVersionGeneration>[] _clientVersions = new Tuple<Version, string, WindowsVersionGeneration>[7]
+		private static readonly Tuple<Version, string, WindowsVersionGeneration>[] _clientVersions = new Tuple<Version, string, WindowsVersionGeneration>[]
 		{
 			new Tuple<Version, string, WindowsVersionGeneration>(new Version(5, 0), "Windows 2000 Professional", WindowsVersionGeneration.Win2000),
 			new Tuple<Version, string, WindowsVersionGeneration>(new Version(5, 1), "Windows XP", WindowsVersionGeneration.WinXP),
@@ -183,7 +182,7 @@ namespace Obvilin.Common
 		/// to Windows Server 2012 R2. Likewise 10.0.14393 gives Server 2016 and 10.0.17763 gives
 		/// Server 2019.
 		/// </summary>
-		private static readonly Tuple<Version, string, WindowsVersionGeneration>[] _serverVersions = new Tuple<Version, string, WindowsVersionGeneration>[9]
+		private static readonly Tuple<Version, string, WindowsVersionGeneration>[] _serverVersions = new Tuple<Version, string, WindowsVersionGeneration>[]
 		{
 			new Tuple<Version, string, WindowsVersionGeneration>(new Version(5, 0), "Windows 2000 Server", WindowsVersionGeneration.Win2000),
 			new Tuple<Version, string, WindowsVersionGeneration>(new Version(5, 2), "Windows Server 2003", WindowsVersionGeneration.WinXP),
@@ -214,28 +213,27 @@ namespace Obvilin.Common
 		/// </summary>
 		public static Tuple<string, WindowsVersionGeneration> GetWindowsVersionAndGeneration(string versionNumber, bool isServer)
 		{
-			Version result = null;
-			if (!Version.TryParse(versionNumber, out result))
+			Version version;
+			if (!Version.TryParse(versionNumber, out version))
 			{
 				return Tuple.Create("Unknown version (invalid)", WindowsVersionGeneration.Unknown);
 			}
 			// The table is scanned in ascending order and the last entry not above the parsed
 			// version wins, so both tables must stay sorted by version. An entry with no build
 			// number sorts below any build of the same major.minor.
-			Tuple<Version, string, WindowsVersionGeneration>[] clientVersions = (isServer ? _serverVersions : _clientVersions);
-			Tuple<string, WindowsVersionGeneration> result2 = new Tuple<string, WindowsVersionGeneration>("?", WindowsVersionGeneration.Unknown);
-			Tuple<Version, string, WindowsVersionGeneration>[] array = clientVersions;
-			foreach (Tuple<Version, string, WindowsVersionGeneration> tuple in array)
+			Tuple<Version, string, WindowsVersionGeneration>[] versions = isServer ? _serverVersions : _clientVersions;
+			Tuple<string, WindowsVersionGeneration> result = new Tuple<string, WindowsVersionGeneration>("?", WindowsVersionGeneration.Unknown);
+			foreach (Tuple<Version, string, WindowsVersionGeneration> tuple in versions)
 			{
 				// Stops at the first entry newer than the input. A version older than the first
 				// entry, such as 4.0, leaves the "?" / Unknown result.
-				if (result < tuple.Item1)
+				if (version < tuple.Item1)
 				{
 					break;
 				}
-				result2 = new Tuple<string, WindowsVersionGeneration>(tuple.Item2, tuple.Item3);
+				result = new Tuple<string, WindowsVersionGeneration>(tuple.Item2, tuple.Item3);
 			}
-			return result2;
+			return result;
 		}
 
 		public static string GetWindowsVersion(string versionNumber, bool isServer)
