@@ -73,9 +73,8 @@ namespace Obvilin.ProviderInterface
         /// </summary>
         public IPRange[] RangesWithoutIPRanges(IPRange[] ranges)
         {
-            List<IPRange> remRangeStage1 = new List<IPRange>();
-            remRangeStage1.Add(this);
-            List<IPRange> remRange = remRangeStage1;
+            List<IPRange> remRange = new List<IPRange>();
+            remRange.Add(this);
 
             foreach (var range in ranges)
             {
@@ -152,16 +151,16 @@ public static IPRange FromMask(IPAddress baseAddress, IPAddress maskAddress)
     for (int i = 0; i < baseBytes.Length; i++)
     {
         // AND with the mask clears the host bits and gives the first address.
-        addrBytes[i] = (byte)(((int)baseBytes[i]) & (int)maskBytes[i]);
+        addrBytes[i] = (byte)(baseBytes[i] & maskBytes[i]);
         // OR with the inverted mask sets the host bits and gives the last address. The cast to
         // byte drops the upper bits that the int promotion sets.
-        lastBytes[i] = (byte)(((int)baseBytes[i]) | (~maskBytes[i]));
+        lastBytes[i] = (byte)(baseBytes[i] | ~maskBytes[i]);
     }
 
-    IPAddress addr2 = new IPAddress(addrBytes);
+    IPAddress firstAddr = new IPAddress(addrBytes);
     IPAddress lastAddr = new IPAddress(lastBytes);
 
-    return new IPSpan(addr2, lastAddr);
+    return new IPSpan(firstAddr, lastAddr);
 }
 
 public static bool operator ==(IPRange left, IPRange right)
@@ -257,8 +256,7 @@ public static IEnumerable<IPRange> MergeRanges(IEnumerable<IPRange> range)
 public static IPRange TryParse(string str)
 {
     IPRange range;
-    var result = TryParse(str, out range);
-    if (result == IPRangeParseAttempt.Failed)
+    if (TryParse(str, out range) == IPRangeParseAttempt.Failed)
         return null;
     return range;
 }
@@ -292,8 +290,7 @@ public static IPRangeParseAttempt TryParse(string str, out IPRange parsed)
     var mCidr = _cidrStringPattern.Match(str);
     if (mCidr.Success)
     {
-        var range = FromCidrString(str);
-        parsed = range;
+        parsed = FromCidrString(str);
         return IPRangeParseAttempt.IPAddressCIDR;
     }
 

@@ -332,7 +332,7 @@ namespace Obvilin.ProviderInterface
 
             IPAddress previous = address.PreviousIPAddress();
             IPAddress next = address.NextIPAddress();
-            IPRange[] result = new IPRange[2]
+            return new IPRange[]
             {
                 _minAddress.Equals(previous)
                     ? new IPSingle(previous)
@@ -341,7 +341,6 @@ namespace Obvilin.ProviderInterface
                     ? new IPSingle(next)
                     : new IPSpan(next, _maxAddress)
             };
-            return result;
         }
         
         // Declared in the order edges on the same address are walked.
@@ -395,12 +394,12 @@ namespace Obvilin.ProviderInterface
             //build a collection and sort it
             var edges = new[]
             {
-                new {a = _minAddress, inc = EdgeInfo.KeepStart},
-                new {a = _maxAddress, inc = EdgeInfo.KeepEnd},
-                new {a = startAddress, inc = EdgeInfo.RemoveStart},
-                new {a = endAddress, inc = EdgeInfo.RemoveEnd},
-            }.OrderBy(x => x.a, _comparer)
-                .ThenBy(x => x.inc)
+                new {Address = _minAddress, Info = EdgeInfo.KeepStart},
+                new {Address = _maxAddress, Info = EdgeInfo.KeepEnd},
+                new {Address = startAddress, Info = EdgeInfo.RemoveStart},
+                new {Address = endAddress, Info = EdgeInfo.RemoveEnd},
+            }.OrderBy(x => x.Address, _comparer)
+                .ThenBy(x => x.Info)
                 .ToArray();
 
             
@@ -412,13 +411,13 @@ namespace Obvilin.ProviderInterface
             // of the kept piece now open, or null when none is open.
             foreach (var edge in edges)
             {
-                switch (edge.inc)
+                switch (edge.Info)
                 {
                     case EdgeInfo.KeepStart:
                         // mark further keeps
                         if (!edgesRemoved)
                         {
-                            currentStart = edge.a;
+                            currentStart = edge.Address;
                         }
 
                         break;
@@ -426,7 +425,7 @@ namespace Obvilin.ProviderInterface
                     
                     case EdgeInfo.RemoveEnd:
                         // mark cleanup after removed range
-                        currentStart = edge.a.NextIPAddress();
+                        currentStart = edge.Address.NextIPAddress();
                         edgesRemoved = false;
 
                         break;
@@ -441,11 +440,10 @@ namespace Obvilin.ProviderInterface
                         {
                             // The kept piece ends one address before the removed range starts. It
                             // is added only if it is not empty.
-                            var prev = edge.a.PreviousIPAddress();
+                            var prev = edge.Address.PreviousIPAddress();
                             if (prev.IsLargerThanOrEqualTo(currentStart))
                             {
-                                var keptBefore = new IPSpan(currentStart, prev);
-                                results.Add(keptBefore);
+                                results.Add(new IPSpan(currentStart, prev));
                             }
 
                             currentStart = null;
@@ -459,13 +457,12 @@ namespace Obvilin.ProviderInterface
                         // range, so nothing after it is kept.
                         if (currentStart != null)
                         {
-                            var end = edge.a;
+                            var end = edge.Address;
                             // When the removed range ends at the last IPv4 address, NextIPAddress
                             // above yields null and this branch is skipped.
                             if (end.IsLargerThanOrEqualTo(currentStart))
                             {
-                                var keptAfter = new IPSpan(currentStart, end);
-                                results.Add(keptAfter);
+                                results.Add(new IPSpan(currentStart, end));
                             }
 
                             currentStart = null;
