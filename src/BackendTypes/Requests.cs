@@ -280,7 +280,6 @@ namespace Obvilin.BackendTypes
             {
                 HttpResponseMessage response = resultTask.Result;
 
-                var statusCode = response.StatusCode;
                 if (!response.IsSuccessStatusCode) {
                     string responseContent = "<unknown>";
                     try {
@@ -325,7 +324,7 @@ namespace Obvilin.BackendTypes
 
                     LogException("request " + server + path + " faulted", t.Exception);
 
-                    taskSource.TrySetException((IEnumerable<Exception>)t.Exception.InnerExceptions);
+                    taskSource.TrySetException(t.Exception.InnerExceptions);
                 }
             }, TaskContinuationOptions.OnlyOnFaulted);
 
@@ -370,7 +369,6 @@ namespace Obvilin.BackendTypes
             {
                 HttpResponseMessage response = resultTask.Result;
 
-                var statusCode = response.StatusCode;
                 if (!response.IsSuccessStatusCode) {
                     string responseContent = "<unknown>";
                     try {
@@ -415,7 +413,7 @@ namespace Obvilin.BackendTypes
 
                     LogException("request " + server + path + " faulted", t.Exception);
 
-                    taskSource.TrySetException((IEnumerable<Exception>)t.Exception.InnerExceptions);
+                    taskSource.TrySetException(t.Exception.InnerExceptions);
                 }
             }, TaskContinuationOptions.OnlyOnFaulted);
 
@@ -521,7 +519,7 @@ namespace Obvilin.BackendTypes
                             }
                         };
                         // Create a timer to call my method after a fixed time span.
-                        timer = new Timer(timerCallback, null, (long)nextRetry.TotalMilliseconds, -1);
+                        timer = new Timer(timerCallback, null, (long)nextRetry.TotalMilliseconds, Timeout.Infinite);
 
                         logRetrials("Waiting " + nextRetry);
                     }
@@ -546,7 +544,7 @@ namespace Obvilin.BackendTypes
                         }
                         else
                         {
-                            tcs.TrySetException((IEnumerable<Exception>)t.Exception.InnerExceptions);
+                            tcs.TrySetException(t.Exception.InnerExceptions);
                         }
 
                         return;
@@ -575,7 +573,7 @@ namespace Obvilin.BackendTypes
                         }
                     };
                     // Create a timer to call my method after a fixed time span.
-                    timer = new Timer(timerCallback, null, (long)nextRetry.TotalMilliseconds, -1);
+                    timer = new Timer(timerCallback, null, (long)nextRetry.TotalMilliseconds, Timeout.Infinite);
 
                     logRetrials("Waiting " + nextRetry);
 

@@ -106,10 +106,7 @@ namespace Obvilin.ClientCommon
                 return;
             }
 
-            DateTime dateMin;
-            DateTime toDate;
-            toDate = DateTime.Today;
-            dateMin = toDate.AddDays(-numberDays);
+            var dateMin = DateTime.Today.AddDays(-numberDays);
 
             // Matches the same prefix_log_ pattern GetFileName builds, so only this logger's files
             // are removed.

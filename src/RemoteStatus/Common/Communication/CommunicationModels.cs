@@ -78,17 +78,16 @@ namespace Obvilin.RemoteStatus.Common.Communication
 
             // Reads the whole array so the unpacker ends positioned after it; every entry must
             // convert to a byte.
-            var accountsUnpacked = unpacker.UnpackSubtree();
-            if (accountsUnpacked == null)
+            var addressUnpacked = unpacker.UnpackSubtree();
+            if (addressUnpacked == null)
             {
                 return;
             }
-            var entriesList = accountsUnpacked.Value.AsList();
+            var entriesList = addressUnpacked.Value.AsList();
             var address = new byte[IPv6AddressBytes];
             for (var i = 0; i < IPv6AddressBytes; i++)
             {
-                var octet = entriesList[i].AsByte();
-                address[i] = octet;
+                address[i] = entriesList[i].AsByte();
             }
 
             // The IPAddress constructor treats a 16-byte array as IPv6.
