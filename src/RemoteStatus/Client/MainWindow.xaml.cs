@@ -536,10 +536,10 @@ namespace Obvilin.RemoteStatus.Client
         {
             // The current version string passed here must match the one shown in the tooltip
             // below.
-            var newerVersion = versionInformation.GetNewerVersion("Obvilin.RemoteStatus.Console", "1.0.1", Environment.OSVersion.Version.ToString(), UpdateChecker.GetProcessorArchitecture());
+            var newerVersion = versionInformation.GetNewerVersion(Constants.RemoteStatusConsoleProduct, Constants.RemoteStatusConsoleVersion, Environment.OSVersion.Version.ToString(), UpdateChecker.GetProcessorArchitecture());
             if (newerVersion != null)
             {
-                badgeUpgrade.ToolTip = $@"Version {newerVersion} of Remote Status Console is available; you have version 1.0.1";
+                badgeUpgrade.ToolTip = $@"Version {newerVersion} of Remote Status Console is available; you have version {Constants.RemoteStatusConsoleVersion}";
                 labelUpgradeToVersionNumber.Text = newerVersion;
                 badgeUpgrade.Visibility = Visibility.Visible;
             }
@@ -711,7 +711,7 @@ namespace Obvilin.RemoteStatus.Client
         {
             var aboutWindow = new AboutWindow();
             aboutWindow.Owner = this;
-            aboutWindow.SetInfo(Constants.ABOUT_CONTRIBUTORS, 2018);
+            aboutWindow.SetInfo(Constants.ABOUT_CONTRIBUTORS, Constants.ABOUT_COPYRIGHT_STARTYEAR);
             aboutWindow.ShowDialog();
         }
 

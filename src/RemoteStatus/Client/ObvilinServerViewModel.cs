@@ -84,7 +84,7 @@ namespace Obvilin.RemoteStatus.Client
                         var machineArchitecture = lastStatus.MachineArchitecture.ToMachineArchitecture();
                         if (machineArchitecture != null)
                         {
-                            newVersion = versionInformation.GetNewerVersion("Obvilin.Client", lastStatus.ClientVersion,
+                            newVersion = versionInformation.GetNewerVersion(Constants.ObvilinServiceVersionInfoProduct, lastStatus.ClientVersion,
                                 lastStatus.WindowsVersion, machineArchitecture.Value);
                         }
                     }

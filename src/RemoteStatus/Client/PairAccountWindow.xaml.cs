@@ -36,8 +36,8 @@ namespace Obvilin.RemoteStatus.Client
                 Constants.ServerEndpoint,
                 new RemoteStatusAccessClientRegisterJson_v1()
                 {
-                    ClientProduct = "Obvilin.RemoteStatus.Console",
-                    ClientVersion = "1.0.1",
+                    ClientProduct = Constants.RemoteStatusConsoleProduct,
+                    ClientVersion = Constants.RemoteStatusConsoleVersion,
                     ObvilinAccount = acctName,
                     AccessCertificate = new RemoteStatusCertificateJson_v1()
                     {

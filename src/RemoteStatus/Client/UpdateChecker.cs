@@ -108,8 +108,8 @@ namespace Obvilin.RemoteStatus.Client {
 				TaskObservableExtensions.ToObservable(Obvilin.BackendTypes.Requests.RemoteStatus.GetCurrentVersions_v1Async(
 					Constants.ServerEndpoint,
 					new RemoteStatusGetCurrentVersionsJson_v1 {
-						ClientProduct = "Obvilin.RemoteStatus.Console",
-						ClientVersion = "1.0.1",
+						ClientProduct = Constants.RemoteStatusConsoleProduct,
+						ClientVersion = Constants.RemoteStatusConsoleVersion,
 						WindowsVersion = WinVer.ToString(),
 						WindowsVersionIsServer = win_is_server,
 						MachineArchitecture = GetProcessorArchitecture()

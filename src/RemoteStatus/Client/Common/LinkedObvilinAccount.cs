@@ -255,8 +255,8 @@ namespace Obvilin.RemoteStatus.Client.Common
             Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientGetClients_v1Async(Constants.ServerEndpoint,
                 new RemoteStatusAccessClientGetClientsJson_v1
                 {
-                    ClientProduct = "Obvilin.RemoteStatus.Console",
-                    ClientVersion = "1.0.1",
+                    ClientProduct = Constants.RemoteStatusConsoleProduct,
+                    ClientVersion = Constants.RemoteStatusConsoleVersion,
                 },
                 use).ContinueWith(t =>
                 {
@@ -424,8 +424,8 @@ namespace Obvilin.RemoteStatus.Client.Common
             Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientDisable_v1Async(Constants.ServerEndpoint,
                 new RemoteStatusAccessClientDisableJson_v1
                 {
-                    ClientProduct = "Obvilin.RemoteStatus.Console",
-                    ClientVersion = "1.0.1",
+                    ClientProduct = Constants.RemoteStatusConsoleProduct,
+                    ClientVersion = Constants.RemoteStatusConsoleVersion,
                 },
                 Certificate).Wait(TimeSpan.FromSeconds(15));
             
@@ -591,8 +591,8 @@ namespace Obvilin.RemoteStatus.Client.Common
             var request = Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientGetClients_v1Async(Constants.ServerEndpoint,
                 new RemoteStatusAccessClientGetClientsJson_v1
                 {
-                    ClientProduct = "Obvilin.RemoteStatus.Console",
-                    ClientVersion = "1.0.1",
+                    ClientProduct = Constants.RemoteStatusConsoleProduct,
+                    ClientVersion = Constants.RemoteStatusConsoleVersion,
                 },
                 use);
 
@@ -880,8 +880,8 @@ namespace Obvilin.RemoteStatus.Client.Common
                 Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientDisableClient_v1Async(Constants.ServerEndpoint,
                         new RemoteStatusAccessClientDisableClientJson_v1
                         {
-                            ClientProduct = "Obvilin.RemoteStatus.Console",
-                            ClientVersion = "1.0.1",
+                            ClientProduct = Constants.RemoteStatusConsoleProduct,
+                            ClientVersion = Constants.RemoteStatusConsoleVersion,
                             RemoteStatusComputerID = remoteStatusComputerID
                         },
                         Certificate)

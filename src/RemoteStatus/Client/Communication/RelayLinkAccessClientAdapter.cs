@@ -48,8 +48,8 @@ namespace Obvilin.RemoteStatus.Client.Communication
 
             var request = new RemoteStatusAccessClientIssueRelayTokenJson_v1
             {
-                ClientProduct = "Obvilin.RemoteStatus.Console",
-                ClientVersion = "1.0.1",
+                ClientProduct = Constants.RemoteStatusConsoleProduct,
+                ClientVersion = Constants.RemoteStatusConsoleVersion,
             };
             // The continuation task is discarded on purpose; callers observe only tcs.Task.
             _ = Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientIssueRelayToken_v1Async(Constants.ServerEndpoint, request, Certificate).ContinueWith((t) =>

@@ -77,7 +77,7 @@ namespace Obvilin.RemoteStatus.Client.Database
                     insertOpCmd.CommandText = "INSERT INTO DatabaseOperations (RanTime, OperationName, RanVersion) VALUES (?, ?, ?)";
                     insertOpCmd.Parameters.Add(new SQLiteParameter { Value = ToUnixTime(DateTime.UtcNow) });
                     insertOpCmd.Parameters.Add(new SQLiteParameter { Value = opName });
-                    insertOpCmd.Parameters.Add(new SQLiteParameter { Value = "1.0.1" });
+                    insertOpCmd.Parameters.Add(new SQLiteParameter { Value = Constants.RemoteStatusConsoleVersion });
                     insertOpCmd.ExecuteNonQuery();
                 }
                 return opRes;
@@ -180,7 +180,7 @@ namespace Obvilin.RemoteStatus.Client.Database
             // the order the parameters are added.
             command.CommandText = "INSERT INTO DatabaseMeta (CreationTime, Version) VALUES (?, ?)";
             command.Parameters.Add(new SQLiteParameter { Value = ToUnixTime(DateTime.UtcNow) });
-            command.Parameters.Add(new SQLiteParameter { Value = "1.0.1" });
+            command.Parameters.Add(new SQLiteParameter { Value = Constants.RemoteStatusConsoleVersion });
             command.ExecuteNonQuery();
         }
     }

@@ -58,8 +58,8 @@ namespace Obvilin.RemoteStatus.Client.UI
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
             System.Reflection.AssemblyName assemblyName = assembly.GetName();
 
-            this.labelName.Content = "Obvilin Remote Status Console";
-            this.Title = "About Obvilin Remote Status Console";
+            this.labelName.Content = Constants.FriendlyProductName;
+            this.Title = "About " + Constants.FriendlyProductName;
             this.labelVersion.Content = "v" + assemblyName.Version;
 
             var rand = new Random();
