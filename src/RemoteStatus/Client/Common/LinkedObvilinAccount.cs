@@ -101,7 +101,7 @@ namespace Obvilin.RemoteStatus.Client.Common
             // Computers are collected first and unsubscribed after the loop, because
             // ReallyUnsubscribeServerFromFullDetails writes to _fetchingFullDetails, and changing
             // a Dictionary while enumerating it throws.
-            var computersToRealllyUnsubscribeFrom = ImmutableList<LinkedObvilinComputer>.Empty;
+            var computersToReallyUnsubscribeFrom = ImmutableList<LinkedObvilinComputer>.Empty;
             foreach (var computerStatus in _fetchingFullDetails)
             {
                 if (computerStatus.Value == FullDetailSubscription.UnsubscriptionPending)
@@ -119,14 +119,14 @@ namespace Obvilin.RemoteStatus.Client.Common
                         if (lastUnsubscribed < cutoff)
                         {
                             wLog2.Log("- late enough to actually unsubscribe", 2);
-                            computersToRealllyUnsubscribeFrom = computersToRealllyUnsubscribeFrom.Add(computer);
+                            computersToReallyUnsubscribeFrom = computersToReallyUnsubscribeFrom.Add(computer);
                             _fetchingFullDetailsLastUnsubscribeTimestamp.Remove(computer);
                         }
                     }
                 }
             }
 
-            foreach (var c in computersToRealllyUnsubscribeFrom)
+            foreach (var c in computersToReallyUnsubscribeFrom)
             {
                 ReallyUnsubscribeServerFromFullDetails(c);
             }
@@ -149,25 +149,23 @@ namespace Obvilin.RemoteStatus.Client.Common
         // finding client certificate corresponding to thumbprint
         internal static X509Certificate2 GetMatchingRemoteStatusCertificate(string certificateThumbprint)
         {
-            var actualThumbprint = certificateThumbprint;
-
-            X509Certificate2 assignThis = null;
+            X509Certificate2 foundCertificate = null;
             wLog2.Log("attempting to find certificate with thumbprint " + certificateThumbprint, 0);
 
-            if (!string.IsNullOrWhiteSpace(actualThumbprint))
+            if (!string.IsNullOrWhiteSpace(certificateThumbprint))
             {
                 var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 try
                 {
                     store.Open(OpenFlags.ReadOnly);
-                    var certCollection = store.Certificates.Find(X509FindType.FindByThumbprint, actualThumbprint, false);
+                    var certCollection = store.Certificates.Find(X509FindType.FindByThumbprint, certificateThumbprint, false);
                     if (certCollection.Count > 0)
                     {
                         foreach (var c in certCollection)
                         {
                             if (c.HasPrivateKey)
                             {
-                                assignThis = c;
+                                foundCertificate = c;
                                 break;
                             }
                         }
@@ -180,16 +178,16 @@ namespace Obvilin.RemoteStatus.Client.Common
 
             }
 
-            if (assignThis != null)
+            if (foundCertificate != null)
             {
-                wLog2.Log("found certificate with thumbprint " + certificateThumbprint + ", public key " + assignThis.GetPublicKeyString(), 0);
+                wLog2.Log("found certificate with thumbprint " + certificateThumbprint + ", public key " + foundCertificate.GetPublicKeyString(), 0);
             }
             else
             {
                 wLog2.Log("!!!! could not find certificate with thumbprint " + certificateThumbprint, 0);
             }
 
-            return assignThis;
+            return foundCertificate;
         }
         private X509Certificate2 GetRemoteStatusCertificate(string certificateThumbprint)
         {
@@ -250,15 +248,13 @@ namespace Obvilin.RemoteStatus.Client.Common
             }
             _isRefreshing = true;
 
-            var use = Certificate;
-
             Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientGetClients_v1Async(Constants.ServerEndpoint,
                 new RemoteStatusAccessClientGetClientsJson_v1
                 {
                     ClientProduct = Constants.RemoteStatusConsoleProduct,
                     ClientVersion = Constants.RemoteStatusConsoleVersion,
                 },
-                use).ContinueWith(t =>
+                Certificate).ContinueWith(t =>
                 {
                     if (t.IsFaulted || t.IsCanceled)
                     {
@@ -266,18 +262,18 @@ namespace Obvilin.RemoteStatus.Client.Common
                         _isRefreshing = false;
                         return;
                     }
-                    var computers = t.Result;
-                    if (computers.ResultStatus == PlainStatus.Success)
+                    var result = t.Result;
+                    if (result.ResultStatus == PlainStatus.Success)
                     {
                         if (RelayLink.ProtocolTrace)
                         {
-                            wLog2.Log("Refreshed computers for account " + _linkedAccount.ObvilinAccount + " = " + ObjectDumper.DumpObjectToString(computers), 0);
+                            wLog2.Log("Refreshed computers for account " + _linkedAccount.ObvilinAccount + " = " + ObjectDumper.DumpObjectToString(result), 0);
                         }
-                        UpdateComputers(computers.Computers);
+                        UpdateComputers(result.Computers);
                     }
                     else
                     {
-                        wLog2.Log("Unsuccessfully refreshed computers for account " + _linkedAccount.ObvilinAccount + " = " + ObjectDumper.DumpObjectToString(computers), 0);
+                        wLog2.Log("Unsuccessfully refreshed computers for account " + _linkedAccount.ObvilinAccount + " = " + ObjectDumper.DumpObjectToString(result), 0);
 
                         // remove this account. we aren't allowed to access it anymore
                         GlobalUI.BeginInvoke(() =>
@@ -467,14 +463,14 @@ namespace Obvilin.RemoteStatus.Client.Common
                 // At most one pending request is completed per message. The first record whose
                 // sender and predicate both match is removed. Messages from nodes not in _nodes
                 // match nothing.
-                foreach (var b in _pendingResponses)
+                foreach (var pending in _pendingResponses)
                 {
                     LinkedObvilinComputer linkedObvilinComputer;
                     if (_nodes.TryGetValue(nodeID, out linkedObvilinComputer))
                     {
-                        if (b.TryMatchResponse(message, linkedObvilinComputer))
+                        if (pending.TryMatchResponse(message, linkedObvilinComputer))
                         {
-                            found = b;
+                            found = pending;
                             break;
                         }
                     }
@@ -559,10 +555,10 @@ namespace Obvilin.RemoteStatus.Client.Common
                 // start background stuff, wait for results
                 TryRefreshComputerInfoSilently().ContinueWith(t =>
                 {
-                    var computer2 = _computers.FirstOrDefault(c => c.NodeID == computerID);
-                    if (computer2 != null)
+                    var refreshedComputer = _computers.FirstOrDefault(c => c.NodeID == computerID);
+                    if (refreshedComputer != null)
                     {
-                        var value = computer2.CurrentValues.Value.ServerComputer.CertificatePublicKey;
+                        var value = refreshedComputer.CurrentValues.Value.ServerComputer.CertificatePublicKey;
                         var key = GetPublicKeyAsKey(value);
                         tcs.TrySetResult(key);
                     }
@@ -586,15 +582,13 @@ namespace Obvilin.RemoteStatus.Client.Common
         {
             var tcs = new TaskCompletionSource<bool>();
 
-            var use = Certificate;
-
             var request = Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientGetClients_v1Async(Constants.ServerEndpoint,
                 new RemoteStatusAccessClientGetClientsJson_v1
                 {
                     ClientProduct = Constants.RemoteStatusConsoleProduct,
                     ClientVersion = Constants.RemoteStatusConsoleVersion,
                 },
-                use);
+                Certificate);
 
             request.ContinueWith(t =>
             {
@@ -672,9 +666,7 @@ namespace Obvilin.RemoteStatus.Client.Common
             // carry alongside the rsaEncryption OID.
             var parameters = new AsnEncodedData(new byte[] { 0x05, 0x00 });
             var requestPublicKey = new PublicKey(oid, parameters, asnEncodedData);
-            var fromPublicKey = (RSACryptoServiceProvider)requestPublicKey.Key;
-
-            return fromPublicKey;
+            return (RSACryptoServiceProvider)requestPublicKey.Key;
         }
 
 
@@ -872,10 +864,10 @@ namespace Obvilin.RemoteStatus.Client.Common
         /// </summary>
         public void RemoveServer(LinkedObvilinComputer linkedObvilinComputer)
         {
-            var v = linkedObvilinComputer.CurrentValues.Value;
-            if (v != null)
+            var currentValues = linkedObvilinComputer.CurrentValues.Value;
+            if (currentValues != null)
             {
-                var remoteStatusComputerID = v.ServerComputer.RemoteStatusComputerID;
+                var remoteStatusComputerID = currentValues.ServerComputer.RemoteStatusComputerID;
                 wLog2.Log("Remove server " + remoteStatusComputerID, 0);
                 Obvilin.BackendTypes.Requests.RemoteStatus.AccessClientDisableClient_v1Async(Constants.ServerEndpoint,
                         new RemoteStatusAccessClientDisableClientJson_v1

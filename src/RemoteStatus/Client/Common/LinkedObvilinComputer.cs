@@ -16,21 +16,21 @@ namespace Obvilin.RemoteStatus.Client.Common
 	internal class LinkedObvilinComputer : IRelayLinkNode
 	{		
 		internal static readonly Dictionary<Guid, LinkedObvilinComputer> _computers = new Dictionary<Guid, LinkedObvilinComputer>();
-		internal static readonly object _computers_L = new object();
+		internal static readonly object _computersLock = new object();
 
 		public class Values
 		{
-			RemoteStatusAvailableComputer_v1 _c;
+			RemoteStatusAvailableComputer_v1 _serverComputer;
 			DateTime _updated;
 			private static Values _empty = new Values(true);
 
 			public RemoteStatusAvailableComputer_v1 ServerComputer
 			{
-				get{ return	_c; }
+				get{ return	_serverComputer; }
 			}
-			public Values(RemoteStatusAvailableComputer_v1 c, DateTime updated)
+			public Values(RemoteStatusAvailableComputer_v1 serverComputer, DateTime updated)
 			{
-				_c = c;
+				_serverComputer = serverComputer;
 				// The updated argument is not stored. The timestamp is always the construction
 				// time in UTC.
 				_updated = DateTime.UtcNow;
@@ -38,7 +38,7 @@ namespace Obvilin.RemoteStatus.Client.Common
 
             private Values(bool nothing)
             {
-                _c = null;
+                _serverComputer = null;
             }
 
 			public DateTime Updated
@@ -53,7 +53,7 @@ namespace Obvilin.RemoteStatus.Client.Common
 		}
 		Guid						_nodeID;
 		internal Dictionary<String, RemoteStatusRelayProviderInfo> _providerInfo = new Dictionary<String, RemoteStatusRelayProviderInfo>();
-		RemoteStatusAvailableComputer_v1 _c;
+		RemoteStatusAvailableComputer_v1 _serverComputer;
 		readonly MutableCurrentValue<Values> _values = new MutableCurrentValue<Values>(Values.Empty);
 		private LinkedObvilinAccount _linkedObvilinAccount;
 		private readonly MutableCurrentValue<RelayConnectionStatus> _currentCommunicationStatus = new MutableCurrentValue<RelayConnectionStatus>(RelayConnectionStatus.Disconnected);
@@ -142,7 +142,7 @@ namespace Obvilin.RemoteStatus.Client.Common
 			// UnknownNoConnection is the starting value until both sources have produced a value.
 			_resolvedStatus = new FromObservableCurrentValue<RelayConnectionStatus>(
 				Observable.CombineLatest(
-                    _currentCommunicationStatus.Observable, (IObservable<RelayConnectionStatus>)_linkedObvilinAccount.CurrentRelayConnectionStatus,
+                    _currentCommunicationStatus.Observable, _linkedObvilinAccount.CurrentRelayConnectionStatus,
 					(serverStatus, accountStatus) =>
 					{
 						// While the account's own relay link is down, this server's last known
@@ -168,10 +168,10 @@ namespace Obvilin.RemoteStatus.Client.Common
 			if (c != null && c.RemoteStatusComputerID != _nodeID)
 				throw new ArgumentException("Unique Computer ID is not a match", "c");
             
-			_c = c;
-			if (_c != null)
+			_serverComputer = c;
+			if (_serverComputer != null)
 			{
-				_values.Value = new Values(_c, DateTime.UtcNow);
+				_values.Value = new Values(_serverComputer, DateTime.UtcNow);
                 // This assumes c.LicenseInfo is non-null, since its members are read without a
                 // check.
                 UpdateLicenseTrialFromBackendInfo(c);
@@ -185,7 +185,7 @@ namespace Obvilin.RemoteStatus.Client.Common
 		{
 			// GetComputer returns one shared instance per computer ID. The account passed on later
 			// calls is ignored once an instance exists.
-			lock (_computers_L)
+			lock (_computersLock)
 			{
 				LinkedObvilinComputer c;
 				if (!_computers.TryGetValue(remoteStatusComputerID, out c))
@@ -203,7 +203,7 @@ namespace Obvilin.RemoteStatus.Client.Common
 		/// </summary>
 		public static void BulkRemoveComputerWithUniqueIDs(Guid[] uniqueComputerIDs)
 		{
-			lock (_computers_L)
+			lock (_computersLock)
 			{
 				foreach(var uniqueComputerID in uniqueComputerIDs){
 					_computers.Remove(uniqueComputerID);
@@ -276,9 +276,9 @@ namespace Obvilin.RemoteStatus.Client.Common
 
 			// when doing an actual full refresh, we try to scoot forward the timestamp to the latest in any of the sections.  We assume that we will get them all quickly.
 			var maxLastUpdated = DateTime.MinValue;
-			foreach (var _sectionHandler in _sectionHandlers)
+			foreach (var sectionHandler in _sectionHandlers)
 			{
-				var candidateLastUpdated = _sectionHandler.GetSection(sw).LastUpdatedUtc;
+				var candidateLastUpdated = sectionHandler.GetSection(sw).LastUpdatedUtc;
 				if (candidateLastUpdated > maxLastUpdated)
 					maxLastUpdated = candidateLastUpdated;
 			}
@@ -352,16 +352,16 @@ namespace Obvilin.RemoteStatus.Client.Common
 
         private void UpdateZones(RemoteStatusRelaySectionedStatusWrapper sw)
         {
-            var lsw = sw.LocaleSection;
-            if (lsw == null)
+            var localeSection = sw.LocaleSection;
+            if (localeSection == null)
                 return;
             var zones = _localZonesMutableCurrentValue.Value;
             // A new DateTimeZones is published only when the offset or time zone ID actually
             // differs, so subscribers are not notified on every status refresh.
-            if (!(zones.IsEqualToUTCOffsetInMinutes(lsw.UTCOffsetInMinutes) && zones.IsEqualToTZTimeZoneID(lsw.TZTimeZoneID)))
+            if (!(zones.IsEqualToUTCOffsetInMinutes(localeSection.UTCOffsetInMinutes) && zones.IsEqualToTZTimeZoneID(localeSection.TZTimeZoneID)))
             {
                 // update it
-                _localZonesMutableCurrentValue.Value = new DateTimeZones(lsw.UTCOffsetInMinutes, lsw.TZTimeZoneID);
+                _localZonesMutableCurrentValue.Value = new DateTimeZones(localeSection.UTCOffsetInMinutes, localeSection.TZTimeZoneID);
             }
         }
 
@@ -400,9 +400,9 @@ namespace Obvilin.RemoteStatus.Client.Common
 				}
 				// when doing an actual full refresh, we try to scoot forward the timestamp to the latest in any of the sections.  We assume that we will get them all quickly.
 				var maxLastUpdated = DateTime.MinValue;
-				foreach (var _sectionHandler in _sectionHandlers)
+				foreach (var sectionHandler in _sectionHandlers)
 				{
-					var candidateLastUpdated = _sectionHandler.GetSection(sw).LastUpdatedUtc;
+					var candidateLastUpdated = sectionHandler.GetSection(sw).LastUpdatedUtc;
 					if (candidateLastUpdated > maxLastUpdated)
 						maxLastUpdated = candidateLastUpdated;
 				}
