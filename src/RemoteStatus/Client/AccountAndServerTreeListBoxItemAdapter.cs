@@ -16,13 +16,13 @@ namespace Obvilin.RemoteStatus.Client {
 		}
 
 		public override IEnumerable GetChildren(TreeListBox ownerControl, object item) {
-			LinkedObvilinAccountViewModel l;
-			if ((l = item as LinkedObvilinAccountViewModel) != null) {
-				return l.Children;
+			LinkedObvilinAccountViewModel accountViewModel;
+			if ((accountViewModel = item as LinkedObvilinAccountViewModel) != null) {
+				return accountViewModel.Children;
 			}
-			RootItem r;
-			if ((r = item as RootItem) != null) {
-				return r.Children;
+			RootItem rootItem;
+			if ((rootItem = item as RootItem) != null) {
+				return rootItem.Children;
 			}
 			// Any other item reports no children, matching CanHaveChildren returning false for it.
 			return null;

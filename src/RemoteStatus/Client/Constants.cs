@@ -33,7 +33,7 @@ namespace Obvilin.RemoteStatus.Client {
 		public static readonly string ServerEndpointUrlAuthority = CalculateServerEndpointUrlAuthority(ServerEndpoint);
 		private static string CalculateServerEndpointUrlAuthority(string urlString) {
 			Uri url;
-			var wasAbsoluteUrl = Uri.TryCreate(urlString, UriKind.Absolute, out url);
+			Uri.TryCreate(urlString, UriKind.Absolute, out url);
 			return url.Authority;
 		}
 

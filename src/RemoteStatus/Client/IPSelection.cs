@@ -52,14 +52,14 @@ namespace Obvilin.RemoteStatus.Client
 		/// The widening to Int64 keeps the same bits for IPAddress, which reads the value in
 		/// network byte order.
 		/// </summary>
-		private static IPAddress IPAddressFromInt(Int32 p)
+		private static IPAddress IPAddressFromInt(Int32 address)
 		{
-			return IPAddressFromInt((Int64)p);
+			return IPAddressFromInt((Int64)address);
 		}
 
-		private static IPAddress IPAddressFromInt(Int64 p2)
+		private static IPAddress IPAddressFromInt(Int64 address)
 		{
-			return new IPAddress(p2);
+			return new IPAddress(address);
 		}
 
 		#endregion
@@ -79,7 +79,7 @@ namespace Obvilin.RemoteStatus.Client
 
 			// Only the first IPv4 address of the name is used; with none, addr is null and
 			// GetBestInterface fails when building the endpoint.
-			var addr = Dns.GetHostAddresses("s.obvilin.example").FirstOrDefault(_ => _.AddressFamily == AddressFamily.InterNetwork);
+			var addr = Dns.GetHostAddresses("s.obvilin.example").FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
 			var interfaceNumber = GetBestInterface(addr);
 			sb.AppendFormat("primary dns hostname address = {0}", addr); sb.AppendLine();
 			sb.AppendFormat("interface number = {0}", interfaceNumber); sb.AppendLine();

@@ -84,10 +84,10 @@ namespace Obvilin.RemoteStatus.Client
             // Account nodes start expanded, so their servers are visible on load.
             treeAccounts.ItemAdapter.IsExpandedDefault = true;
 
-            var obvilinServerContextMenuViewModel = ViewModelToActionsContextMenuValueConverter.MakeConstructor<ObvilinServerViewModel>(ConstructContextMenuForServerViewModel);
+            var obvilinServerViewModelContextMenuConstructor = ViewModelToActionsContextMenuValueConverter.MakeConstructor<ObvilinServerViewModel>(ConstructContextMenuForServerViewModel);
             var linkedObvilinAccountViewModelContextMenuConstructor = ViewModelToActionsContextMenuValueConverter.MakeConstructor<LinkedObvilinAccountViewModel>(model => ConstructContextMenuForLinkedObvilinAccountViewModel(model));
 
-            _viewModelToActionsContextMenuValueConverter = new ViewModelToActionsContextMenuValueConverter(obvilinServerContextMenuViewModel, linkedObvilinAccountViewModelContextMenuConstructor);
+            _viewModelToActionsContextMenuValueConverter = new ViewModelToActionsContextMenuValueConverter(obvilinServerViewModelContextMenuConstructor, linkedObvilinAccountViewModelContextMenuConstructor);
 
             SavedSettings.LinkedAccountsCurrentValue.ObserveOnUIDispatcher().Subscribe(accounts =>
             {
@@ -609,14 +609,12 @@ namespace Obvilin.RemoteStatus.Client
         {
             if (e.Item is LinkedObvilinAccountViewModel linkedObvilinAccountViewModel)
             {
-                var menu = ConstructContextMenuForLinkedObvilinAccountViewModel(linkedObvilinAccountViewModel);
-                e.Menu = menu;
+                e.Menu = ConstructContextMenuForLinkedObvilinAccountViewModel(linkedObvilinAccountViewModel);
             }
 
             else if (e.Item is ObvilinServerViewModel obvilinServerViewModel)
             {
-                var contextMenu = ConstructContextMenuForServerViewModel(obvilinServerViewModel);
-                e.Menu = contextMenu;
+                e.Menu = ConstructContextMenuForServerViewModel(obvilinServerViewModel);
             }
         }
 

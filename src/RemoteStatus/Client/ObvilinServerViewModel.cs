@@ -71,21 +71,21 @@ namespace Obvilin.RemoteStatus.Client
             UpdateChecker.CurrentVersionInformation.CombineLatest(server.CurrentRefreshedInfoSectioned, Tuple.Create).ObserveOnUIDispatcher().Subscribe(t =>
             {
                 var versionInformation = t.Item1;
-                var lastStatus = t.Item2?.LastStatus?.BasicSection;
+                var lastBasicSection = t.Item2?.LastStatus?.BasicSection;
                 string newVersion = null;
                 // newVersion stays null unless there is a status, version information and a
                 // recognised architecture, so any gap clears the upgrade icon.
-                if (lastStatus != null)
+                if (lastBasicSection != null)
                 {
                     if (versionInformation != null)
                     {
                         // A null result means the architecture string was not recognised, and no
                         // upgrade lookup is made.
-                        var machineArchitecture = lastStatus.MachineArchitecture.ToMachineArchitecture();
+                        var machineArchitecture = lastBasicSection.MachineArchitecture.ToMachineArchitecture();
                         if (machineArchitecture != null)
                         {
-                            newVersion = versionInformation.GetNewerVersion(Constants.ObvilinServiceVersionInfoProduct, lastStatus.ClientVersion,
-                                lastStatus.WindowsVersion, machineArchitecture.Value);
+                            newVersion = versionInformation.GetNewerVersion(Constants.ObvilinServiceVersionInfoProduct, lastBasicSection.ClientVersion,
+                                lastBasicSection.WindowsVersion, machineArchitecture.Value);
                         }
                     }
                 }

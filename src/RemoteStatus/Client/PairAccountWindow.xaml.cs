@@ -115,8 +115,7 @@ namespace Obvilin.RemoteStatus.Client
                     () =>
                         {
                             var hostname = System.Net.Dns.GetHostName();
-                            var cert = CertificateGeneration.GenerateSelfSignedCertificate(hostname);
-                            this._generatedCert = cert;
+                            this._generatedCert = CertificateGeneration.GenerateSelfSignedCertificate(hostname);
                             wLog2.Log("Generated self signed certificate for hostname " + hostname
                                 + " with certificate public key " + this._generatedCert.PublicKey + " and thumbprint " + this._generatedCert.Thumbprint, 0);
                             this.Dispatcher.BeginInvoke(new Action(() => buttonAdd.IsEnabled = true));

@@ -200,24 +200,24 @@ namespace Obvilin.RemoteStatus.Client
             dockPanelServerDetail.Visibility = Visibility.Visible;
 
             // Without a locale section the ban list is given UTC and the time zone label says so.
-            var time = DateTimeZones.UTC;
+            var zones = DateTimeZones.UTC;
             if (status.LocaleSection != null)
             {
-                time = new DateTimeZones(status.LocaleSection.UTCOffsetInMinutes, status.LocaleSection.TZTimeZoneID);
-                var diff = time.OffsetFromServerToLocal;
+                zones = new DateTimeZones(status.LocaleSection.UTCOffsetInMinutes, status.LocaleSection.TZTimeZoneID);
+                var diff = zones.OffsetFromServerToLocal;
                 // A positive span reads as later, a negative one is negated so it reads as
                 // earlier, and zero reads as "Same as"; for example -01:30:00 against UTC gives
                 // "01:30:00 earlier than UTC".
-                string RelativeOffsetString(TimeSpan v, string relativeToWhat)
+                string RelativeOffsetString(TimeSpan offset, string relativeToWhat)
                 {
-                    if (v.TotalMilliseconds > 0)
+                    if (offset.TotalMilliseconds > 0)
                     {
-                        return $"{v} later than {relativeToWhat}";
+                        return $"{offset} later than {relativeToWhat}";
                     }
-                    return v.TotalMilliseconds != 0 ? $"{-v} earlier than {relativeToWhat}" : $"Same as {relativeToWhat}";
+                    return offset.TotalMilliseconds != 0 ? $"{-offset} earlier than {relativeToWhat}" : $"Same as {relativeToWhat}";
                 }
 
-                var utcOffsetString = RelativeOffsetString(time.ServerUTCOffset, "UTC");
+                var utcOffsetString = RelativeOffsetString(zones.ServerUTCOffset, "UTC");
                 var relativeToLocalOffsetString = RelativeOffsetString(diff, "this computer's time");
 
                 var fullString = utcOffsetString + Environment.NewLine + relativeToLocalOffsetString;
@@ -249,8 +249,7 @@ namespace Obvilin.RemoteStatus.Client
 
             licenseInfoControl.CurrentLicenseInfo = license;
 
-            var mostPreferredLevel = CurrentPreferredTimeDisplay;
-            currentBanList.UpdateBanList(computer, time, mostPreferredLevel, status.BanSection);
+            currentBanList.UpdateBanList(computer, zones, CurrentPreferredTimeDisplay, status.BanSection);
             // Interest is noted after the ban list is updated and again on every update for the
             // same computer.
             computer.NoteInterestedInFullDetails();

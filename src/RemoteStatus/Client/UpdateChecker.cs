@@ -55,9 +55,9 @@ namespace Obvilin.RemoteStatus.Client {
 				}
 			}
 
-			public VersionInformation(RemoteStatusGetCurrentVersionsResult_v1 remoteStatusGetCurrentVersionsResultV1) {
+			public VersionInformation(RemoteStatusGetCurrentVersionsResult_v1 currentVersionsResult) {
 				// A null response gives an empty list, not an exception.
-				_versions = remoteStatusGetCurrentVersionsResultV1 == null ? new AvailableVersion[0] : remoteStatusGetCurrentVersionsResultV1.AvailableVersions.Select(v => new AvailableVersion {
+				_versions = currentVersionsResult == null ? new AvailableVersion[0] : currentVersionsResult.AvailableVersions.Select(v => new AvailableVersion {
 					ProductName = v.ProductName,
 					ProductVersion = TryParseVersion(v.ProductVersion),
 					ProductVersionAsGiven = v.ProductVersion,
@@ -102,16 +102,16 @@ namespace Obvilin.RemoteStatus.Client {
 		/// the UI dispatcher. A failed request is logged and leaves CurrentVersionInformation as it was.
 		/// </summary>
 		internal static void CheckOnce() {
-			Version WinVer = Environment.OSVersion.Version;
-			bool win_is_server = Obvilin.Common.WindowsVersion.IsServer;
+			Version windowsVersion = Environment.OSVersion.Version;
+			bool windowsIsServer = Obvilin.Common.WindowsVersion.IsServer;
 			var observable = GlobalUI.ObserveOnUIDispatcher(
 				TaskObservableExtensions.ToObservable(Obvilin.BackendTypes.Requests.RemoteStatus.GetCurrentVersions_v1Async(
 					Constants.ServerEndpoint,
 					new RemoteStatusGetCurrentVersionsJson_v1 {
 						ClientProduct = Constants.RemoteStatusConsoleProduct,
 						ClientVersion = Constants.RemoteStatusConsoleVersion,
-						WindowsVersion = WinVer.ToString(),
-						WindowsVersionIsServer = win_is_server,
+						WindowsVersion = windowsVersion.ToString(),
+						WindowsVersionIsServer = windowsIsServer,
 						MachineArchitecture = GetProcessorArchitecture()
 					}
 				)));
@@ -152,13 +152,13 @@ namespace Obvilin.RemoteStatus.Client {
         static extern void GetNativeSystemInfo(ref SYSTEM_INFO lpSystemInfo);
 
 		public static RemoteStatusMachineArchitecture GetProcessorArchitecture() {  
-            SYSTEM_INFO pops = new SYSTEM_INFO();
+            SYSTEM_INFO systemInfo = new SYSTEM_INFO();
 			
 			// GetNativeSystemInfo reports the native architecture even for a 32-bit process
 			// running under WOW64, so x64 Windows is reported as X64.
-			GetNativeSystemInfo(ref pops);
+			GetNativeSystemInfo(ref systemInfo);
 
-            switch (pops.wProcessorArchitecture) {
+            switch (systemInfo.wProcessorArchitecture) {
                 case PROCESSOR_ARCHITECTURE_AMD64:
                     return RemoteStatusMachineArchitecture.X64;
                 case PROCESSOR_ARCHITECTURE_INTEL:

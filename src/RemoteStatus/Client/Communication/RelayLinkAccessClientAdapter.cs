@@ -64,8 +64,7 @@ namespace Obvilin.RemoteStatus.Client.Communication
                     tcs.TrySetCanceled();
                     return;
                 }
-                var answer = t.Result;
-                tcs.TrySetResult(answer.RelayToken);
+                tcs.TrySetResult(t.Result.RelayToken);
             });
 
             return tcs.Task;

@@ -52,9 +52,7 @@ namespace Obvilin.RemoteStatus.Client.Database
                 DataSource = Path.Combine(LocalAppDataFolder.FolderPath, _databaseFile),
                 BinaryGUID = false,
             };
-            var connectionString = builder.ToString();
-            var sqlConn = new SQLiteConnection(connectionString);
-            return sqlConn;
+            return new SQLiteConnection(builder.ToString());
         }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)

@@ -109,10 +109,10 @@ namespace Obvilin.RemoteStatus.Client.Database
         /// certificate is dropped. With no old accounts nothing is written. The step always reports
         /// Success, so it runs at most once.
         /// </summary>
-        private static OperationOutcome OpMigrateJsonLinkedAccounts(DbConnection arg)
+        private static OperationOutcome OpMigrateJsonLinkedAccounts(DbConnection conn)
         {
             // Passing false leaves the shared connection owned by the caller.
-            using var ctx = new DatabaseContext(arg, false);
+            using var ctx = new DatabaseContext(conn, false);
 
             var jsonSettings = SavedSettings.GetOldSettingsForMigration();
 

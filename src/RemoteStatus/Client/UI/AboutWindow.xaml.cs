@@ -34,13 +34,13 @@ namespace Obvilin.RemoteStatus.Client.UI
         {
             // Every entry, including the last, is followed by a line break. Empty input gives an
             // empty string.
-            var o = new StringBuilder();
+            var builder = new StringBuilder();
             foreach (var s in input)
             {
-                o.Append(s);
-                o.Append(Environment.NewLine);
+                builder.Append(s);
+                builder.Append(Environment.NewLine);
             }
-            return o.ToString();
+            return builder.ToString();
         }
 
         /// <summary>

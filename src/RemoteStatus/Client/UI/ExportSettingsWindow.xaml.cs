@@ -18,7 +18,7 @@ namespace Obvilin.RemoteStatus.Client.UI
         bool _isExporting;
         LinkedObvilinComputer _linkedObvilinComputer;
         Dictionary<CheckBox,string> _handlerKeys = new Dictionary<CheckBox, string>();
-        readonly TaskScheduler DispatcherTaskScheduler = TaskScheduler.FromCurrentSynchronizationContext();
+        readonly TaskScheduler _dispatcherTaskScheduler = TaskScheduler.FromCurrentSynchronizationContext();
 
         public ExportSettingsWindow()
         {
@@ -51,14 +51,14 @@ namespace Obvilin.RemoteStatus.Client.UI
             // until the next group starts.
             Action<string> groupLabel = str =>
             {
-                var newPanel = new Label
+                var groupHeader = new Label
                 {
                     FontSize = 11,
                     FontWeight = FontWeights.Bold,
                     Content = str,
                     Padding = new Thickness(0d, 0d, 0d, 6d)
                 };
-                inclusionPanel.Children.Add(newPanel);
+                inclusionPanel.Children.Add(groupHeader);
 
                 StackPanel checkPanel = new StackPanel()
                 {
@@ -109,9 +109,9 @@ namespace Obvilin.RemoteStatus.Client.UI
             // Export stays disabled while a request is running, so a second export cannot start on
             // top of it.
             buttonExport.IsEnabled = hasSelection && !_isExporting;
-            foreach (var key in _handlerKeys.Keys)
+            foreach (var checkBox in _handlerKeys.Keys)
             {
-                key.IsEnabled = !_isExporting;
+                checkBox.IsEnabled = !_isExporting;
             }
             checkIncludeInitialLicense.IsEnabled = !_isExporting;
 
@@ -186,7 +186,7 @@ namespace Obvilin.RemoteStatus.Client.UI
                         return null;
                     }
                     return t.Result;
-                }, DispatcherTaskScheduler).ContinueWith(t =>
+                }, _dispatcherTaskScheduler).ContinueWith(t =>
                 {
                     // Here is the second bit (the write), to keep things serialized.
                     byte[] fileContent = t.Result != null ? t.Result.File : null;
@@ -212,7 +212,7 @@ namespace Obvilin.RemoteStatus.Client.UI
                     _isExporting = false;
                     ValidateCheckboxesAndButton();
                     Close();
-                }, DispatcherTaskScheduler);
+                }, _dispatcherTaskScheduler);
         }
     }
 }
